@@ -1,0 +1,215 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Primitives;
+using LansaZa.Api.Services;
+
+namespace LansaZa.Api;
+
+internal static class ApiHelpers
+{
+    internal static long NowMs() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+    /// <summary>
+    /// Per-token IP binding for any remote action.
+    /// </summary>
+    internal static IResult? EnforceTokenIp(string accessMode, DisplayRegistry.DisplayContext d, IPAddress clientIp, string? token = null)
+        => RemoteAuthorization.EnforceTokenIp(accessMode, d, clientIp, token);
+
+    internal static IPAddress? GetClientIpKey(HttpContext ctx)
+    {
+        var ip = ctx.Connection.RemoteIpAddress;
+        if (ip is null) return null;
+        // Mapped addresses are unwrapped so a dual-stack client gets the same key as a plain IPv4
+        // client.
+        return ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
+    }
+
+    internal static bool IsPrivateIp(IPAddress ip)
+    {
+        // IPv4-mapped IPv6 (::ffff:192.168.x.x) must be recognised as private BEFORE the
+        // IPv6 branch otherwise the address family switch below falls through to false and
+        // the "LAN binding" check becomes effectively Open-mode.
+        if (IPAddress.IsLoopback(ip)) return true;
+        if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
+
+        if (ip.AddressFamily == AddressFamily.InterNetwork)
+        {
+            var b = ip.GetAddressBytes();
+            if (b[0] == 10) return true; // 10.0.0.0/8
+            if (b[0] == 172 && b[1] >= 16 && b[1] <= 31) return true; // 172.16.0.0/12
+            if (b[0] == 192 && b[1] == 168) return true; // 192.168.0.0/16
+            if (b[0] == 169 && b[1] == 254) return true; // 169.254.0.0/16 (APIPA / link-local)
+            if (b[0] == 100 && b[1] >= 64 && b[1] <= 127) return true; // 100.64.0.0/10 (CGNAT / Tailscale default)
+            return false;
+        }
+        if (ip.AddressFamily == AddressFamily.InterNetworkV6)
+        {
+            if (ip.IsIPv6LinkLocal) return true; // fe80::/10 — the classic LAN IPv6 case
+            // Masking the low bit lets first bytes 0xFC and 0xFD both match, e.g. 0xFD & 0xFE =
+            // 0xFC.
+            var b = ip.GetAddressBytes();
+            // fd00::/8 (fc00::/7 ULA) — private IPv6.
+            return (b[0] & 0xFE) == 0xFC;
+        }
+        return false;
+    }
+
+    internal static bool MatchesBinding(IPAddress displaySeenIp, IPAddress remoteIp)
+    {
+        if (IsPrivateIp(displaySeenIp))
+        {
+            return IsPrivateIp(remoteIp);
+        }
+        // Public addresses must match exactly by their text form.
+        return string.Equals(displaySeenIp.ToString(), remoteIp.ToString(), StringComparison.Ordinal);
+    }
+
+    internal static string? TryGetHeader(HttpContext ctx, string name)
+    {
+        // Whitespace-only values count as missing, and the result is trimmed.
+        if (ctx.Request.Headers.TryGetValue(name, out var v) && !string.IsNullOrWhiteSpace((string?)v)) return v.ToString().Trim();
+        return null;
+    }
+
+    internal static string? GetToken(HttpContext ctx)
+    {
+        // Preferred
+        var hdr = TryGetHeader(ctx, "X-LansaZa-Token");
+        // A blank header falls through to the query string rather than failing.
+        if (!string.IsNullOrWhiteSpace(hdr)) return hdr;
+        // Query (fallback)
+        if (ctx.Request.Query.TryGetValue("token", out var q) && !string.IsNullOrWhiteSpace((string?)q)) return q.ToString().Trim();
+        return null;
+    }
+
+    internal static string? TryGetString(JsonElement obj, string name)
+    {
+        if (obj.ValueKind != JsonValueKind.Object) return null;
+        if (!obj.TryGetProperty(name, out var p)) return null;
+        // Non-string values come back as raw JSON text, e.g. the number 123456 gives "123456".
+        return p.ValueKind == JsonValueKind.String ? p.GetString() : p.ToString();
+    }
+
+    internal static bool TryGetDisplayIdFromHeaders(HttpContext ctx, out string displayId, out string err)
+    {
+        displayId = "";
+        err = "";
+        var did = TryGetHeader(ctx, "X-LansaZa-DisplayId");
+        if (string.IsNullOrWhiteSpace(did)) { err = "Missing X-LansaZa-DisplayId"; return false; }
+        displayId = did.Trim();
+        return true;
+    }
+
+    internal static bool TryGetDisplaySecretFromHeaders(HttpContext ctx, out string secret, out string err)
+    {
+        secret = "";
+        err = "";
+        // The spelling without the dash is checked first.
+        var sec = TryGetHeader(ctx, "X-LansaZa-DisplaySecret") ?? TryGetHeader(ctx, "X-LansaZa-Display-Secret");
+        if (string.IsNullOrWhiteSpace(sec)) { err = "Missing X-LansaZa-DisplaySecret"; return false; }
+        secret = sec.Trim();
+        return true;
+    }
+
+    internal static bool TryGetDisplayFromHeaders(HttpContext ctx, DisplayRegistry reg, out string displayId, out DisplayRegistry.DisplayContext? display, out string err)
+    {
+        displayId = "";
+        display = null;
+        err = "";
+
+        if (!TryGetDisplayIdFromHeaders(ctx, out displayId, out err)) return false;
+        if (!TryGetDisplaySecretFromHeaders(ctx, out var sec, out err)) return false;
+
+        var d = reg.GetOrCreate(displayId);
+        if (!d.SecretEquals(sec))
+        {
+            err = "Invalid X-LansaZa-DisplaySecret";
+            return false;
+        }
+
+        display = d;
+        return true;
+    }
+
+    internal static IEnumerable<string> GetKnownDisplayIds(DisplayRegistry reg)
+    {
+        // "default" always comes first and is never yielded twice.
+        yield return "default";
+        foreach (var d in reg.GetKnownDisplayIds())
+        {
+            if (!string.Equals(d, "default", StringComparison.Ordinal)) yield return d;
+        }
+    }
+
+    /// <summary>
+    /// Success data is wrapped under "data"; errors carry only "error" and the status code.
+    /// </summary>
+    internal static IResult JsonOk(object? data = null) => Results.Json(new { ok = true, data });
+    internal static IResult JsonErr(int status, string message) => Results.Json(new { ok = false, error = message }, statusCode: status);
+
+    internal static async Task<IResult> HandlePair(HttpContext ctx, DisplayRegistry reg, string accessMode)
+    {
+        using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
+        var root = doc.RootElement;
+        var codeRaw = root.TryGetProperty("code", out var c) ? c.GetString() : null;
+        var label = root.TryGetProperty("label", out var l) ? l.GetString() : null;
+
+        // Non-digits are dropped first, so "123 456" and "123-456" both become "123456".
+        var code = new string((codeRaw ?? "").Trim().Where(char.IsDigit).ToArray());
+        if (code.Length != 6) return JsonErr(400, "Invalid code (must be 6 digits)");
+
+        var ip = GetClientIpKey(ctx);
+        if (ip is null) return JsonErr(403, "Cannot determine client IP");
+
+        // Search all known displays (including default). Code is unique-ish; multi-display safe as long as codes differ.
+        foreach (var id in GetKnownDisplayIds(reg))
+        {
+            var d = reg.GetOrCreate(id);
+            var s = d.State.Get();
+            var stored = s.Pair?.Code?.Trim() ?? "";
+            // The stored code is normalised the same way, so formatting differences never block a
+            // match.
+            var stored6 = new string(stored.Where(char.IsDigit).ToArray());
+            if (string.IsNullOrWhiteSpace(stored6) || stored6 != code) continue;
+
+            // Only the exact lowercase "open" skips the network check.
+            if (accessMode != "open")
+            {
+                var seen = d.DisplaySeenIp;
+                // A failed check returns at once, without trying the other displays.
+                if (string.IsNullOrWhiteSpace(seen) || !IPAddress.TryParse(seen, out var displayIp))
+                    return JsonErr(403, "Display has not checked in yet (open Display and refresh)");
+
+                if (!MatchesBinding(displayIp, ip))
+                    return JsonErr(403, "LAN-only: Remote must be on the same network/router as the Display");
+            }
+
+            // Format is tok_<unix ms>_<32 hex chars>.
+            var tok = $"tok_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}_{Guid.NewGuid():N}";
+            // If the claim is refused, the search moves on and can end in the 404 below.
+            if (d.Pairing.TryClaimOwner(code, tok, label, ip.ToString()))
+            {
+                // The client IP is recorded only after the claim succeeds.
+                d.SetPairedClientIp(ip.ToString());
+                d.State.Update(s0 =>
+                {
+                    s0.LastCommand = new LastCommand { Type = "pair.set", AtMs = NowMs() };
+                    // IMPORTANT:
+                    // pair.set triggers DisplayPage to reset to server's mode (usually "drm").
+                    // If we don't touch timestamps, WatchLoop's few-ticks-later output_diag
+                    // check would consider itself "fresh" and undo the Remote's UI click.
+                    s0.Mode = "idle";
+                    s0.UpdatedAtMs = NowMs();
+                    s0.LastUpdatedAt = s0.UpdatedAtMs;
+                    return s0;
+                });
+                // Unlike JsonOk, the token and displayId sit at the top level, not under "data".
+                return Results.Json(new { ok = true, token = tok, displayId = d.DisplayId });
+            }
+        }
+
+        return JsonErr(404, "Code not found (make sure Display is open and code is visible)");
+    }
+}
