@@ -21,7 +21,7 @@ public static class Endpoints
         // Debug: shows what IP the API sees (useful behind Cloudflare / NPM)
         app.MapGet("/api/debug/ip", (HttpContext ctx) =>
         {
-            var key = ApiHelpers.GetClientIpKey(ctx);
+            var key = RemoteAuthorization.GetClientIpKey(ctx);
             var remote = ctx.Connection.RemoteIpAddress;
             return Results.Json(new
             {
@@ -52,15 +52,15 @@ public static class Endpoints
             var display = reg.GetOrCreate(displayId!);
 
             // The hyphenated header name is consulted only when the first one is absent.
-            var incomingSecret = ApiHelpers.TryGetHeader(ctx, "X-LansaZa-DisplaySecret") ??
-                                 ApiHelpers.TryGetHeader(ctx, "X-LansaZa-Display-Secret");
+            var incomingSecret = RemoteAuthorization.TryGetHeader(ctx, "X-LansaZa-DisplaySecret") ??
+                                 RemoteAuthorization.TryGetHeader(ctx, "X-LansaZa-Display-Secret");
 
             // A false result is answered with 401 before the seen IP is recorded, so a rejected
             // caller never changes the display's seen IP.
             if (!display.TryGetOrCreateSecret(incomingSecret, out var secret))
                 return ApiHelpers.JsonErr(401, "Existing display requires its X-LansaZa-DisplaySecret");
 
-            var clientIpKey = ApiHelpers.GetClientIpKey(ctx);
+            var clientIpKey = RemoteAuthorization.GetClientIpKey(ctx);
             if (clientIpKey is not null)
                 display.UpdateDisplaySeenIp(clientIpKey.ToString());
 
@@ -75,8 +75,8 @@ public static class Endpoints
         // Display/Remote poll state
         app.MapGet("/api/state", (HttpContext ctx, DisplayRegistry reg) =>
         {
-            var clientIpKey = ApiHelpers.GetClientIpKey(ctx);
-            var token = ApiHelpers.GetToken(ctx);
+            var clientIpKey = RemoteAuthorization.GetClientIpKey(ctx);
+            var token = RemoteAuthorization.GetToken(ctx);
 
             // A whitespace-only token counts as no token.
             if (!string.IsNullOrWhiteSpace(token))
@@ -113,13 +113,13 @@ public static class Endpoints
         // Disconnect/reset active pairing (requires token)
         app.MapPost("/api/pair/disconnect", (HttpContext ctx, DisplayRegistry reg) =>
         {
-            var token = ApiHelpers.GetToken(ctx);
+            var token = RemoteAuthorization.GetToken(ctx);
             if (string.IsNullOrWhiteSpace(token)) return ApiHelpers.JsonErr(401, "Missing X-LansaZa-Token");
 
             if (!reg.TryGetByToken(token, out _, out var display))
                 return ApiHelpers.JsonErr(401, "Invalid X-LansaZa-Token");
 
-            var clientIpKey = ApiHelpers.GetClientIpKey(ctx);
+            var clientIpKey = RemoteAuthorization.GetClientIpKey(ctx);
             var denied = ApiHelpers.EnforceTokenIp(accessMode, display, clientIpKey, token);
             if (denied is not null) return denied;
 
@@ -155,13 +155,13 @@ public static class Endpoints
         // Commands (requires token)
         app.MapPost("/api/command", async (HttpContext ctx, DisplayRegistry reg) =>
         {
-            var token = ApiHelpers.GetToken(ctx);
+            var token = RemoteAuthorization.GetToken(ctx);
             if (string.IsNullOrWhiteSpace(token)) return ApiHelpers.JsonErr(401, "Missing X-LansaZa-Token");
 
             if (!reg.TryGetByToken(token, out _, out var display))
                 return ApiHelpers.JsonErr(401, "Invalid X-LansaZa-Token");
 
-            var clientIpKey = ApiHelpers.GetClientIpKey(ctx);
+            var clientIpKey = RemoteAuthorization.GetClientIpKey(ctx);
             var denied = ApiHelpers.EnforceTokenIp(accessMode, display, clientIpKey, token);
             if (denied is not null) return denied;
 
@@ -429,13 +429,13 @@ public static class Endpoints
         // Image upload (requires token)
         app.MapPost("/api/upload/image", async (HttpContext ctx, DisplayRegistry reg) =>
         {
-            var token = ApiHelpers.GetToken(ctx);
+            var token = RemoteAuthorization.GetToken(ctx);
             if (string.IsNullOrWhiteSpace(token)) return ApiHelpers.JsonErr(401, "Missing X-LansaZa-Token");
 
             if (!reg.TryGetByToken(token, out _, out var display))
                 return ApiHelpers.JsonErr(401, "Invalid X-LansaZa-Token");
 
-            var clientIpKey = ApiHelpers.GetClientIpKey(ctx);
+            var clientIpKey = RemoteAuthorization.GetClientIpKey(ctx);
             var denied = ApiHelpers.EnforceTokenIp(accessMode, display, clientIpKey, token);
             if (denied is not null) return denied;
 
@@ -461,10 +461,10 @@ public static class Endpoints
             else
             {
                 // Raw upload mode
-                filename = ApiHelpers.TryGetHeader(ctx, "X-Filename") ?? "upload.bin";
+                filename = RemoteAuthorization.TryGetHeader(ctx, "X-Filename") ?? "upload.bin";
                 // X-Content-Type overrides the request's Content-Type; neither is checked to be an
                 // image type.
-                contentType = ApiHelpers.TryGetHeader(ctx, "X-Content-Type") ?? ctx.Request.ContentType ?? "application/octet-stream";
+                contentType = RemoteAuthorization.TryGetHeader(ctx, "X-Content-Type") ?? ctx.Request.ContentType ?? "application/octet-stream";
 
                 using var ms = new MemoryStream();
                 await ctx.Request.Body.CopyToAsync(ms);
@@ -542,7 +542,7 @@ public static class Endpoints
             if (string.IsNullOrWhiteSpace(streamId))
                 return Results.NotFound();
 
-            var clientIpKey = ApiHelpers.GetClientIpKey(ctx);
+            var clientIpKey = RemoteAuthorization.GetClientIpKey(ctx);
 
             // Search across known displays (so we don't rely on client-provided keys)
             foreach (var dispId in ApiHelpers.GetKnownDisplayIds(reg))
@@ -572,7 +572,7 @@ public static class Endpoints
 
                     // A known display that has checked in still answers 403 to clients outside its
                     // bound network.
-                    if (!ApiHelpers.MatchesBinding(desiredKey, clientIpKey))
+                    if (!RemoteAuthorization.MatchesBinding(desiredKey, clientIpKey))
                         return Results.Json(new { ok = false, error = "LAN-only: image stream restricted to the Display's network/router" }, statusCode: 403);
 
                     return MediaFileStore.Serve(item, ctx);

@@ -581,17 +581,17 @@ public sealed partial class ArtCatalogService : IDisposable
                 : "https://creativecommons.org/publicdomain/mark/1.0/",
             work.LicenseUrl, $"{work.Title} — {work.Artist}. {work.Source}. {work.License}.",
             false, checkedAt,
-            ValidationEvidence: [
+            RightsEvidence: [
 "Reviewed bundled manifest: item source " + work.SourceUrl + "; image rights " + work.License + "; audit date " + work.RightsCheckedAt + ". See the catalog import audit; metadata permission is not used as image permission."
             ],
-            ReviewState: "approved", RightsBasis: "public-domain",
-            Attribution: rights,
-            Trademark: provider == "cma" ? "CC0" : "Factual identity fields only; Commons terms apply",
-            RetentionPolicy: "on-demand-cache",
-            SourcePageUrl: null,
+            ApprovalStatus: "approved", ArtworkRights: "public-domain",
+            ImageRights: rights,
+            MetadataRights: provider == "cma" ? "CC0" : "Factual identity fields only; Commons terms apply",
+            HostingPolicy: "on-demand-cache",
+            ContentHash: null,
             Images: [new ArtImageAsset(work.ImageUrl, work.Width, work.Height, "display"),
                      new ArtImageAsset(work.ThumbnailUrl, 0, 0, "thumbnail")],
-            ReviewDecision: "Publisher declaration; United States review context")
+            RightsJurisdiction: "Publisher declaration; United States review context")
         };
     }
 

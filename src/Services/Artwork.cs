@@ -4,6 +4,18 @@ using Microsoft.AspNetCore.StaticFiles;
 using System.Text.Json;
 
 namespace LansaZa.Api.Services;
+using LansaZa.Api.Services.ArtProviders;
+
+public sealed record ArtWork(string Id, string Title, string Artist, string Date, string Region,
+  string Source, string SourceUrl, string License, string LicenseUrl, string ImageUrl,
+  string ThumbnailUrl, int Width, int Height, string RightsCheckedAt, ArtRights? Rights,
+  string? Category = null, string[]? BrowseTags = null)
+{
+  public string Provider => Rights?.Provider ?? "";
+  public string ProviderItemId => Rights?.ProviderItemId ?? Id;
+}
+
+public sealed record ArtPage(IReadOnlyList<ArtWork> Items, bool HasMore, int? Total = null, string? Notice = null);
 
 public sealed record ArtPreparationWork(ArtWork Work, double Zoom);
 

@@ -302,7 +302,7 @@ public static class LiveAudioEndpoints
         return ipError is null ? (display, token, null) : (null, null, ipError);
     }
 
-    private static (DisplayRegistry.DisplayContext? Display, string? Secret, IResult? Response) Display(HttpContext context, DisplayRegistry registry, string mode)
+    internal static (DisplayRegistry.DisplayContext? Display, string? Secret, IResult? Response) Display(HttpContext context, DisplayRegistry registry, string mode)
     {
         var id = context.Request.Headers["X-LansaZa-DisplayId"].ToString().Trim();
         var secret = context.Request.Headers["X-LansaZa-DisplaySecret"].ToString().Trim();

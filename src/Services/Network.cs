@@ -35,7 +35,7 @@ public sealed class DisplayPresence(TimeProvider? clock = null)
     { _ip = ip; _lastSeen = _clock.GetUtcNow(); }
   }
 
-  public void Update(string? name, bool? phoneAudioSupported)
+  public void Update(string? name, bool? phoneAudioSupported = null)
   {
     lock (_gate)
     {
@@ -72,3 +72,30 @@ public sealed class DisplayPresence(TimeProvider? clock = null)
 
 public sealed record DisplayCapabilities(string PhoneAudio, string SpotifyConnect = "unsupported",
   string Airplay = "unsupported", string GoogleCast = "unsupported");
+
+/// <summary>
+/// Serves the home web page from the wwwroot folder shipped beside the server. Only files that
+/// exist there are answered, so /api/* and /health always reach their endpoints.
+/// </summary>
+public static class HomeWeb
+{
+  public static void UseHomeWeb(WebApplication app, string accessMode)
+  {
+    var files = new PhysicalFileProvider(Path.Combine(AppContext.BaseDirectory, "wwwroot"));
+    app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = files });
+    app.UseStaticFiles(new StaticFileOptions { FileProvider = files });
+  }
+}
+
+/// <summary>
+/// App downloads by file name from the downloads folder beside the server; paths are refused.
+/// </summary>
+public static class HomeDownloads
+{
+  public static void Map(WebApplication app) => app.MapGet("/downloads/{file}", (string file) =>
+  {
+    var path = Path.Combine(AppContext.BaseDirectory, "downloads", file);
+    if (file != Path.GetFileName(file) || file.StartsWith('.') || !File.Exists(path)) return Results.NotFound();
+    return Results.File(path, new FileExtensionContentTypeProvider().TryGetContentType(file, out var type) ? type : "application/octet-stream", file);
+  });
+}

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http.Features;
-using LansaZa.Api.Features.Displays;
 
 namespace LansaZa.Api.Services;
 
@@ -208,7 +207,7 @@ public static class ScreenPlanEndpoints
                     return Error(400, "Invalid test screen count.");
                 // Zero extra screens leaves no expiry. Otherwise the paid time ends one day from
                 // now, in Unix seconds.
-                var until = request.ExtraScreens == 0 ? (long?)null :
+                var until = request.ExtraScreens == 0 ? 0 :
                     DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds();
                 var updated = plans.Update(account.Id, current => current with
                 {

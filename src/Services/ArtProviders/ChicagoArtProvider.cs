@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace LansaZa.Api.Services.ArtProviders;
 public sealed class ChicagoArtProvider : IArtProvider, IDisposable {
  private readonly ArtProviderHttp _http; private const string Fields="id,title,artist_title,date_display,date_start,image_id,is_public_domain,thumbnail,artwork_type_title,copyright_notice";
- public ChicagoArtProvider(HttpMessageHandler? handler=null){_http=new ArtProviderHttp(new ArtRequestController<string>("api.artic.edu"),TimeSpan.FromMilliseconds(1100),handler);}
+ public ChicagoArtProvider(HttpMessageHandler? handler=null){_http=new ArtProviderHttp(["api.artic.edu"],TimeSpan.FromMilliseconds(1100),handler);}
  public string Id => "aic"; public string Name => "Art Institute of Chicago";
  public async Task<ProviderPage> SearchAsync(string query,int page,int pageSize,CancellationToken cancellation) {
   // Pages whose first offset is 1000 or more return empty without a request, and HasMore also

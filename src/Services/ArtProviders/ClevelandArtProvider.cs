@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace LansaZa.Api.Services.ArtProviders;
 public sealed class ClevelandArtProvider : IArtProvider, IDisposable {
  private readonly ArtProviderHttp _http; private const string Fields="id,title,creation_date,creation_date_earliest,culture,creators,images,url,share_license_status,type,department,technique";
- public ClevelandArtProvider(HttpMessageHandler? handler=null){_http=new ArtProviderHttp(new ArtRequestController<string>("openaccess-api.clevelandart.org"),TimeSpan.FromMilliseconds(300),handler);}
+ public ClevelandArtProvider(HttpMessageHandler? handler=null){_http=new ArtProviderHttp(["openaccess-api.clevelandart.org"],TimeSpan.FromMilliseconds(300),handler);}
  public string Id => "cma"; public string Name => "Cleveland Museum of Art";
  public async Task<ProviderPage> SearchAsync(string query,int page,int pageSize,CancellationToken cancellation) {
   // skip is a zero-based offset: page 3 with pageSize 20 sends skip=40.

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace LansaZa.Api.Services.ArtProviders;
 public sealed class MetArtProvider : IArtProvider, IDisposable {
  private readonly ArtProviderHttp _http;
- public MetArtProvider(HttpMessageHandler? handler=null){_http=new ArtProviderHttp(new ArtRequestController<string>("collectionapi.metmuseum.org"),TimeSpan.FromMilliseconds(300),handler);}
+ public MetArtProvider(HttpMessageHandler? handler=null){_http=new ArtProviderHttp(["collectionapi.metmuseum.org"],TimeSpan.FromMilliseconds(300),handler);}
  public string Id => "met"; public string Name => "The Metropolitan Museum of Art";
  public async Task<ProviderPage> SearchAsync(string query,int page,int pageSize,CancellationToken cancellation) {
   using var search=await _http.JsonAsync($"https://collectionapi.metmuseum.org/public/collection/v1/search?hasImages=true&q={Uri.EscapeDataString(query)}",cancellation);

@@ -341,7 +341,7 @@ public sealed class SmithsonianArtProvider : IArtProvider, IDisposable
         if (artist.Length == 0) artist = "Unknown artist";
         // The same instant is used as the review time and for the date string below.
         var now = DateTimeOffset.UtcNow;
-        var assets = new[] { new ArtImageAsset(image), new ArtImageAsset(preview, Role: "thumbnail") };
+        var assets = new[] { new ArtImageAsset(image, 0, 0, "display"), new ArtImageAsset(preview, 0, 0, "thumbnail") };
         var rights = new ArtRights(
             "smithsonian",
             id,
