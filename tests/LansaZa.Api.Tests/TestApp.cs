@@ -15,6 +15,8 @@ namespace LansaZa.Api.Tests;
 internal sealed class TestApp(params (string Key, string? Value)[] settings) : WebApplicationFactory<Program>
 {
     public readonly string Root = Directory.CreateTempSubdirectory("lansaza-test").FullName;
+    /// <summary>Extra registrations, e.g. an HttpMessageHandler standing in for the museums.</summary>
+    public Action<IWebHostBuilder>? Configure { get; init; }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -22,6 +24,7 @@ internal sealed class TestApp(params (string Key, string? Value)[] settings) : W
         builder.UseSetting("LANSAZA_ART_REVIEW_ROOT", Path.Combine(Root, "art-review"));
         foreach (var (key, value) in settings) builder.UseSetting(key, value);
         builder.ConfigureServices(services => services.AddSingleton<IStartupFilter, ClientAddress>());
+        Configure?.Invoke(builder);
     }
 
     public HttpClient Client(string ip = "192.168.1.20")

@@ -14,10 +14,11 @@ public sealed class ChicagoArtProvider : IArtProvider, IDisposable {
   return new ProviderPage(works,ArtLicensing.Number(ArtLicensing.Child(document.RootElement,"pagination"),"total")>page*pageSize&&page*pageSize<1000);
  }
  public async Task<ArtWork?> GetAsync(string itemId,CancellationToken cancellation) {
-  if(!itemId.StartsWith("aic-",StringComparison.Ordinal)) return null;
-  // NumberStyles.None rejects signs, spaces and separators, so "aic-+5" or "aic- 5" return null,
+  // Callers pass the bare object id; the provider's own "aic-" prefix is accepted too.
+  if(itemId.StartsWith("aic-",StringComparison.Ordinal)) itemId=itemId[4..];
+  // NumberStyles.None rejects signs, spaces and separators, so "+5" or " 5" return null,
   // as do ids outside 1..int.MaxValue, all before any request.
-  if(!long.TryParse(itemId.AsSpan(4),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var objectId)||objectId is < 1 or > int.MaxValue) return null;
+  if(!long.TryParse(itemId,System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var objectId)||objectId is < 1 or > int.MaxValue) return null;
   using var document=await _http.JsonAsync($"https://api.artic.edu/api/v1/artworks/{objectId}?fields={Fields}",cancellation);
   var root=ArtLicensing.Child(document.RootElement,"data");
   return root.ValueKind==JsonValueKind.Object ? Map(root) : null;

@@ -14,8 +14,9 @@ public sealed class ClevelandArtProvider : IArtProvider, IDisposable {
   int total=ArtLicensing.Number(ArtLicensing.Child(root,"info"),"total"); return new ProviderPage(works,total>page*pageSize);
  }
  public async Task<ArtWork?> GetAsync(string itemId,CancellationToken cancellation) {
-  if(!itemId.StartsWith("cma-",StringComparison.Ordinal)) return null;
-  if(!long.TryParse(itemId.AsSpan(4),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var objectId)||objectId is < 1 or > int.MaxValue) return null;
+  // Callers pass the bare object id; the provider's own "cma-" prefix is accepted too.
+  if(itemId.StartsWith("cma-",StringComparison.Ordinal)) itemId=itemId[4..];
+  if(!long.TryParse(itemId,System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var objectId)||objectId is < 1 or > int.MaxValue) return null;
   using var document=await _http.JsonAsync($"https://openaccess-api.clevelandart.org/api/artworks/{objectId}?fields={Fields}",cancellation);
   var data=ArtLicensing.Child(document.RootElement,"data");
   return data.ValueKind==JsonValueKind.Object ? Map(data) : null;

@@ -16,8 +16,9 @@ public sealed class MetArtProvider : IArtProvider, IDisposable {
   return new ProviderPage(works.DistinctBy(work=>work.Id).ToList(),(page*pageSize)<ArtLicensing.Number(search.RootElement,"total"),ArtLicensing.Number(search.RootElement,"total"));
  }
  public async Task<ArtWork?> GetAsync(string itemId,CancellationToken cancellation) {
-  if(!itemId.StartsWith("met-",StringComparison.Ordinal)) return null;
-  if(!long.TryParse(itemId.AsSpan(4),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var objectId)||objectId is < 1 or > int.MaxValue) return null;
+  // Callers pass the bare object id; the provider's own "met-" prefix is accepted too.
+  if(itemId.StartsWith("met-",StringComparison.Ordinal)) itemId=itemId[4..];
+  if(!long.TryParse(itemId,System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var objectId)||objectId is < 1 or > int.MaxValue) return null;
   int id=(int)objectId;
   using var document=await _http.JsonAsync($"https://collectionapi.metmuseum.org/public/collection/v1/objects/{id}",cancellation);
   return Map(document.RootElement,id);

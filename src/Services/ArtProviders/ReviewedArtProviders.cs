@@ -304,7 +304,7 @@ public sealed class SmithsonianArtProvider : IArtProvider, IDisposable
             !response.TryGetProperty("content", out var content) ||
             content.ValueKind != JsonValueKind.Object)
             return null;
-        return Map(content);
+        return Map(response);
     }
 
     /// <summary>
