@@ -42,9 +42,10 @@ public static class ProviderMusic
             }
             else
             {
-                // Opening replaces the local track and live audio; stopping resets music. Both keep
-                // the volume and advance SeekRevision.
-                if (opened is not null) { display.MusicFiles.ClearAll(); display.LiveAudio.Stop(); }
+                // Opening replaces and stopping ends the local track and live audio. Both keep the
+                // volume and advance SeekRevision.
+                display.MusicFiles.ClearAll();
+                display.LiveAudio.Stop();
                 state.Music = new MusicState { Embedded = opened, Volume = state.Music.Volume, UpdatedAtMs = now, SeekRevision = state.Music.SeekRevision + 1 };
             }
             state.LastCommand = new LastCommand { Type = type, AtMs = now };
