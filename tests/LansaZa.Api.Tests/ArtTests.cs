@@ -7,6 +7,7 @@ using LansaZa.Api.Services;
 using LansaZa.Api.Services.ArtProviders;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using static LansaZa.Api.Tests.Http;
 
 namespace LansaZa.Api.Tests;
 
@@ -28,7 +29,7 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
     [Fact]
     public async Task ArtProvidersListEachSourceAndWhetherItIsOn()
     {
-        var (status, body) = await ArtKit.Send(app.Client(), "/api/art/providers");
+        var (status, body) = await Send(app.Client(), "/api/art/providers");
         Assert.Equal(HttpStatusCode.OK, status);
         var enabled = body.GetProperty("data").EnumerateArray()
             .ToDictionary(provider => provider.GetProperty("id").GetString()!, provider => provider.GetProperty("enabled").GetBoolean());
@@ -40,20 +41,20 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
     public async Task ArtCatalogServesFeaturedClassicsAndTheirArtists()
     {
         var client = app.Client();
-        var catalog = (await ArtKit.Send(client, "/api/art/catalog")).Body.GetProperty("data");
+        var catalog = (await Send(client, "/api/art/catalog")).Body.GetProperty("data");
         Assert.Equal(["classic-wheat-field-with-cypresses", "classic-the-harvesters", "classic-aristotle-with-a-bust-of-homer"], ArtKit.Ids(catalog.GetProperty("items")));
         Assert.Equal(3, catalog.GetProperty("total").GetInt32());
-        var artists = (await ArtKit.Send(client, "/api/art/artists")).Body.GetProperty("data").EnumerateArray()
+        var artists = (await Send(client, "/api/art/artists")).Body.GetProperty("data").EnumerateArray()
             .Select(artist => (artist.GetProperty("name").GetString(), artist.GetProperty("count").GetInt32()));
         Assert.Equal([("Pieter Bruegel the Elder", 1), ("Rembrandt (Rembrandt van Rijn)", 1), ("Vincent van Gogh", 1)], artists);
 
         // Text, artist and screen-shape filters narrow the classics; unknown values are refused.
-        async Task<string[]> Only(string query) => ArtKit.Ids((await ArtKit.Send(client, "/api/art/catalog?" + query)).Body.GetProperty("data").GetProperty("items"));
+        async Task<string[]> Only(string query) => ArtKit.Ids((await Send(client, "/api/art/catalog?" + query)).Body.GetProperty("data").GetProperty("items"));
         Assert.Equal(["classic-the-harvesters"], await Only("q=harvesters"));
         Assert.Equal(["classic-wheat-field-with-cypresses"], await Only("artists=Vincent%20van%20Gogh"));
         Assert.Equal(["classic-the-harvesters"], await Only("screen=classic"));
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(client, "/api/art/catalog?category=sculpture")).Status);
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(client, "/api/art/catalog?screen=tv")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/api/art/catalog?category=sculpture")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/api/art/catalog?screen=tv")).Status);
     }
 
     [Fact]
@@ -66,35 +67,35 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
             ("cma", "Plane Trees", "cma-135299"), ("smithsonian", "Yellowstone", "smithsonian-edanmdm:saam_1928.7.1")
         })
         {
-            var (status, body) = await ArtKit.Send(client, $"/api/art/catalog?source={source}&q={Uri.EscapeDataString(query)}");
+            var (status, body) = await Send(client, $"/api/art/catalog?source={source}&q={Uri.EscapeDataString(query)}");
             Assert.Equal(HttpStatusCode.OK, status);
             var work = Assert.Single(body.GetProperty("data").GetProperty("items").EnumerateArray());
             Assert.Equal(id, work.GetProperty("id").GetString());
             Assert.Equal("CC0", work.GetProperty("license").GetString());
             Assert.StartsWith("https://", work.GetProperty("imageUrl").GetString());
         }
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(client, "/api/art/catalog?source=louvre&q=x")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/api/art/catalog?source=louvre&q=x")).Status);
     }
 
     [Fact]
     public async Task ArtBrowseMergesEverySourceAndKeepsToItsCategory()
     {
         var client = app.Client();
-        var all = (await ArtKit.Send(client, "/api/art/catalog?source=browse&category=all")).Body.GetProperty("data").GetProperty("items");
+        var all = (await Send(client, "/api/art/catalog?source=browse&category=all")).Body.GetProperty("data").GetProperty("items");
         var providers = all.EnumerateArray().Select(work => work.GetProperty("provider").GetString()).ToHashSet();
         Assert.Superset(new HashSet<string?> { "commons", "met", "aic", "cma", "smithsonian", "nga" }, providers);
         Assert.Contains("explore-horse-fair", ArtKit.Ids(all));
 
-        var ocean = (await ArtKit.Send(client, "/api/art/catalog?source=browse&category=ocean")).Body.GetProperty("data").GetProperty("items");
+        var ocean = (await Send(client, "/api/art/catalog?source=browse&category=ocean")).Body.GetProperty("data").GetProperty("items");
         Assert.Equal(["explore-garden-sainte-adresse", "explore-great-wave"], ArtKit.Ids(ocean).Order());
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(client, "/api/art/catalog?source=browse&category=sculpture")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/api/art/catalog?source=browse&category=sculpture")).Status);
     }
 
     [Fact]
     public async Task ArtExploreFiltersTheBundledCollection()
     {
         var client = app.Client();
-        async Task<JsonElement> Page(string query) => (await ArtKit.Send(client, "/api/explore?" + query)).Body.GetProperty("data");
+        async Task<JsonElement> Page(string query) => (await Send(client, "/api/explore?" + query)).Body.GetProperty("data");
         var page = await Page("");
         Assert.Equal(3, page.GetProperty("total").GetInt32());
         Assert.Equal(["ocean", "landscape", "wildlife"], page.GetProperty("categories").EnumerateArray().Select(category => category.GetProperty("id").GetString()));
@@ -103,7 +104,7 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
         Assert.Equal(["explore-horse-fair"], Works(await Page("q=horses")));
         Assert.Equal(["explore-horse-fair"], Works(await Page("favorites=explore-horse-fair")));
         Assert.Empty(Works(await Page("orientation=portrait")));
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(client, "/api/explore?category=sculpture")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/api/explore?category=sculpture")).Status);
     }
 
     [Fact]
@@ -112,14 +113,14 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
         var paired = await app.PairAsync();
         async Task<(HttpStatusCode Status, JsonElement Art)> Art(object request)
         {
-            var (status, body) = await ArtKit.Send(paired.Remote, "/api/art/display", request);
+            var (status, body) = await Send(paired.Remote, "/api/art/display", request);
             return (status, status == HttpStatusCode.OK ? body.GetProperty("data").GetProperty("state").GetProperty("art") : body);
         }
         Assert.Equal(HttpStatusCode.Conflict, (await Art(new { action = "next" })).Status);
 
         var (status, art) = await Art(new { ids = new[] { "classic-the-harvesters", "explore-great-wave" }, action = "slideshow", intervalSeconds = 60 });
         Assert.Equal(HttpStatusCode.OK, status);
-        var state = (await ArtKit.Send(paired.Display, "/api/state")).Body.GetProperty("state");
+        var state = (await Send(paired.Display, "/api/state")).Body.GetProperty("state");
         Assert.Equal("art", state.GetProperty("mode").GetString());
         Assert.Equal(["classic-the-harvesters", "explore-great-wave"], ArtKit.Ids(state.GetProperty("art").GetProperty("items")));
         Assert.True(state.GetProperty("art").GetProperty("playing").GetBoolean());
@@ -133,14 +134,14 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
         Assert.Equal((5, true, "black", "walnut", 50), (art.GetProperty("intervalSeconds").GetInt32(), art.GetProperty("showCaption").GetBoolean(),
             art.GetProperty("mat").GetString(), art.GetProperty("frame").GetString(), art.GetProperty("brightness").GetInt32()));
 
-        (status, var stopped) = await ArtKit.Send(paired.Remote, "/api/art/display", new { action = "stop" });
+        (status, var stopped) = await Send(paired.Remote, "/api/art/display", new { action = "stop" });
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("idle", stopped.GetProperty("data").GetProperty("state").GetProperty("mode").GetString());
         Assert.Equal(JsonValueKind.Null, stopped.GetProperty("data").GetProperty("state").GetProperty("art").ValueKind);
 
         Assert.Equal(HttpStatusCode.BadRequest, (await Art(new { action = "shuffle" })).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await Art(new { ids = new[] { "unknown-work" }, action = "show" })).Status);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await ArtKit.Send(app.Client(), "/api/art/display", new { ids = new[] { "classic-the-harvesters" }, action = "show" })).Status);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Send(app.Client(), "/api/art/display", new { ids = new[] { "classic-the-harvesters" }, action = "show" })).Status);
     }
 
     [Fact]
@@ -172,22 +173,22 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
     {
         var paired = await app.PairAsync();
         var batch = await ArtKit.Prepare(paired);
-        var read = (await ArtKit.Send(paired.Remote, "/api/art/preparation")).Body.GetProperty("data");
+        var read = (await Send(paired.Remote, "/api/art/preparation")).Body.GetProperty("data");
         Assert.Equal(batch, read.GetProperty("batchId").GetString());
         Assert.False(read.GetProperty("online").GetBoolean());
 
-        var queue = (await ArtKit.Send(paired.Display, "/api/display/art-preparation")).Body.GetProperty("data");
+        var queue = (await Send(paired.Display, "/api/display/art-preparation")).Body.GetProperty("data");
         Assert.Equal(batch, queue.GetProperty("batchId").GetString());
         Assert.Equal(["classic-the-harvesters", "explore-great-wave"],
             queue.GetProperty("items").EnumerateArray().Select(item => item.GetProperty("work").GetProperty("id").GetString()));
 
-        var (status, _) = await ArtKit.Send(paired.Display, "/api/display/art-preparation", new
+        var (status, _) = await Send(paired.Display, "/api/display/art-preparation", new
         {
             batchId = batch,
             items = new[] { new { id = "classic-the-harvesters", status = "ready", zoom = 1.0 }, new { id = "explore-great-wave", status = "preview", zoom = 2.0 } }
         });
         Assert.Equal(HttpStatusCode.OK, status);
-        read = (await ArtKit.Send(paired.Remote, "/api/art/preparation")).Body.GetProperty("data");
+        read = (await Send(paired.Remote, "/api/art/preparation")).Body.GetProperty("data");
         Assert.True(read.GetProperty("online").GetBoolean());
         Assert.Equal(["ready", "preview"], read.GetProperty("items").EnumerateArray().Select(item => item.GetProperty("status").GetString()));
     }
@@ -202,7 +203,7 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
             new[] { new { id = "classic-the-harvesters", zoom = 1.0 }, new { id = "classic-the-harvesters", zoom = 2.0 } },
             new[] { new { id = "unknown-work", zoom = 1.0 } }
         })
-            Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(paired.Remote, "/api/art/preparation", new { items })).Status);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Send(paired.Remote, "/api/art/preparation", new { items })).Status);
 
         var batch = await ArtKit.Prepare(paired);
         object Item(string id, string status = "ready", double zoom = 1) => new { id, status, zoom };
@@ -213,8 +214,8 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
             new { batchId = batch, items = new[] { Item("classic-the-harvesters"), Item("explore-great-wave", zoom: 3) } },
             new { batchId = batch, items = new[] { Item("classic-the-harvesters"), Item("explore-great-wave", "done", 2) } }
         })
-            Assert.Equal(HttpStatusCode.Conflict, (await ArtKit.Send(paired.Display, "/api/display/art-preparation", report)).Status);
-        Assert.False((await ArtKit.Send(paired.Remote, "/api/art/preparation")).Body.GetProperty("data").GetProperty("online").GetBoolean());
+            Assert.Equal(HttpStatusCode.Conflict, (await Send(paired.Display, "/api/display/art-preparation", report)).Status);
+        Assert.False((await Send(paired.Remote, "/api/art/preparation")).Body.GetProperty("data").GetProperty("online").GetBoolean());
     }
 
     [Fact]
@@ -230,9 +231,9 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
             ("cma", "Water Lilies", "cma-135303"), ("smithsonian", "Sierra", "smithsonian-edanmdm:saam_1977.107.1")
         })
         {
-            var found = (await ArtKit.Send(app.Client(), $"/api/art/catalog?source={source}&q={query}")).Body.GetProperty("data").GetProperty("items");
+            var found = (await Send(app.Client(), $"/api/art/catalog?source={source}&q={query}")).Body.GetProperty("data").GetProperty("items");
             Assert.Equal([id], ArtKit.Ids(found));
-            var (status, recheck) = await ArtKit.Send(admin, "/api/art/admin/recheck", new { id });
+            var (status, recheck) = await Send(admin, "/api/art/admin/recheck", new { id });
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.True(recheck.GetProperty("data").GetProperty("found").GetBoolean(), id);
             // The recheck emptied the search cache, so this show looks the work up at the museum again.
@@ -249,7 +250,7 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
         var paired = await app.PairAsync();
         await ArtKit.Show(paired, "nga-1", "nga-2");
         Assert.Equal(HttpStatusCode.OK, (await paired.Display.GetAsync(await ArtKit.ImageUrl(paired, "nga-1"))).StatusCode);
-        var (status, body) = await ArtKit.Send(paired.Display, await ArtKit.ImageUrl(paired, "nga-2"));
+        var (status, body) = await Send(paired.Display, await ArtKit.ImageUrl(paired, "nga-2"));
         Assert.Equal(HttpStatusCode.BadRequest, status);
         Assert.Contains("size differs", body.GetProperty("message").GetString());
     }
@@ -273,42 +274,42 @@ public sealed class ArtAdminTests
         var admin = ArtKit.Admin(app);
         var lan = app.Client();
         lan.DefaultRequestHeaders.Add("X-LansaZa-Art-Admin", ArtKit.AdminToken);
-        Assert.Equal(HttpStatusCode.Forbidden, (await ArtKit.Send(lan, "/api/art/admin/export")).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send(lan, "/api/art/admin/export")).Status);
         var guessed = app.Client("127.0.0.1");
         guessed.DefaultRequestHeaders.Add("X-LansaZa-Art-Admin", ArtKit.AdminToken[..^1] + "x");
-        Assert.Equal(HttpStatusCode.Forbidden, (await ArtKit.Send(guessed, "/api/art/admin/export")).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Send(guessed, "/api/art/admin/export")).Status);
 
         var paired = await app.PairAsync();
         await ArtKit.Show(paired, "nga-1", "classic-the-harvesters");
-        var records = (await ArtKit.Send(admin, "/api/art/admin/export")).Body.GetProperty("data").GetProperty("records");
+        var records = (await Send(admin, "/api/art/admin/export")).Body.GetProperty("data").GetProperty("records");
         Assert.True(records.TryGetProperty("nga-1", out _));
 
         // A withdrawal takes the work off the screen at once; approval brings it back.
-        var (status, _) = await ArtKit.Send(admin, "/api/art/admin/decision", new { id = "nga-1", status = "withdrawn", reason = "Rights questioned" });
+        var (status, _) = await Send(admin, "/api/art/admin/decision", new { id = "nga-1", status = "withdrawn", reason = "Rights questioned" });
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal(["classic-the-harvesters"], await ArtKit.Shown(paired));
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(paired.Remote, "/api/art/display", new { ids = new[] { "nga-1" }, action = "show" })).Status);
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(admin, "/api/art/admin/decision", new { id = "nga-1", status = "maybe", reason = "x" })).Status);
-        Assert.Equal(HttpStatusCode.NotFound, (await ArtKit.Send(admin, "/api/art/admin/decision", new { id = "nga-404", status = "approved", reason = "x" })).Status);
-        Assert.Equal(HttpStatusCode.OK, (await ArtKit.Send(admin, "/api/art/admin/decision", new { id = "nga-1", status = "approved", reason = "Cleared" })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(paired.Remote, "/api/art/display", new { ids = new[] { "nga-1" }, action = "show" })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(admin, "/api/art/admin/decision", new { id = "nga-1", status = "maybe", reason = "x" })).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await Send(admin, "/api/art/admin/decision", new { id = "nga-404", status = "approved", reason = "x" })).Status);
+        Assert.Equal(HttpStatusCode.OK, (await Send(admin, "/api/art/admin/decision", new { id = "nga-1", status = "approved", reason = "Cleared" })).Status);
         await ArtKit.Show(paired, "nga-1", "classic-the-harvesters");
 
         // Turning a source off hides it everywhere; only configured sources can be turned on.
-        Assert.Equal(HttpStatusCode.OK, (await ArtKit.Send(admin, "/api/art/admin/provider", new { id = "nga", enabled = false })).Status);
+        Assert.Equal(HttpStatusCode.OK, (await Send(admin, "/api/art/admin/provider", new { id = "nga", enabled = false })).Status);
         Assert.Equal(["classic-the-harvesters"], await ArtKit.Shown(paired));
-        var providers = (await ArtKit.Send(app.Client(), "/api/art/providers")).Body.GetProperty("data");
+        var providers = (await Send(app.Client(), "/api/art/providers")).Body.GetProperty("data");
         Assert.False(providers.EnumerateArray().Single(provider => provider.GetProperty("id").GetString() == "nga").GetProperty("enabled").GetBoolean());
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(app.Client(), "/api/art/catalog?source=nga")).Status);
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(admin, "/api/art/admin/provider", new { id = "dali", enabled = true })).Status);
-        Assert.Equal(HttpStatusCode.OK, (await ArtKit.Send(admin, "/api/art/admin/provider", new { id = "nga", enabled = true })).Status);
-        Assert.Single((await ArtKit.Send(app.Client(), "/api/art/catalog?source=nga")).Body.GetProperty("data").GetProperty("items").EnumerateArray());
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(app.Client(), "/api/art/catalog?source=nga")).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(admin, "/api/art/admin/provider", new { id = "dali", enabled = true })).Status);
+        Assert.Equal(HttpStatusCode.OK, (await Send(admin, "/api/art/admin/provider", new { id = "nga", enabled = true })).Status);
+        Assert.Single((await Send(app.Client(), "/api/art/catalog?source=nga")).Body.GetProperty("data").GetProperty("items").EnumerateArray());
 
         // An operator import is quarantined whatever it claims, and the work stops showing.
-        var horseFair = (await ArtKit.Send(app.Client(), "/api/explore?q=horses")).Body.GetProperty("data").GetProperty("items")[0].GetProperty("work");
-        var (quarantined, body) = await ArtKit.Send(admin, "/api/art/admin/quarantine", horseFair);
+        var horseFair = (await Send(app.Client(), "/api/explore?q=horses")).Body.GetProperty("data").GetProperty("items")[0].GetProperty("work");
+        var (quarantined, body) = await Send(admin, "/api/art/admin/quarantine", horseFair);
         Assert.Equal(HttpStatusCode.OK, quarantined);
         Assert.Equal("quarantined", body.GetProperty("data").GetProperty("status").GetString());
-        Assert.Equal(0, (await ArtKit.Send(app.Client(), "/api/explore?q=horses")).Body.GetProperty("data").GetProperty("total").GetInt32());
+        Assert.Equal(0, (await Send(app.Client(), "/api/explore?q=horses")).Body.GetProperty("data").GetProperty("total").GetInt32());
     }
 
     [Fact]
@@ -326,19 +327,19 @@ public sealed class ArtAdminTests
         // Works that leave the reviewed manifest are withdrawn on recheck and quarantined on reconcile,
         // and leave the screen either way.
         ArtKit.Manifest(root, one);
-        var (status, recheck) = await ArtKit.Send(admin, "/api/art/admin/recheck", new { id = "nga-2" });
+        var (status, recheck) = await Send(admin, "/api/art/admin/recheck", new { id = "nga-2" });
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.False(recheck.GetProperty("data").GetProperty("found").GetBoolean());
         Assert.Equal(["nga-1", "nga-3"], await ArtKit.Shown(paired));
-        Assert.True((await ArtKit.Send(admin, "/api/art/admin/recheck", new { id = "nga-1" })).Body.GetProperty("data").GetProperty("found").GetBoolean());
+        Assert.True((await Send(admin, "/api/art/admin/recheck", new { id = "nga-1" })).Body.GetProperty("data").GetProperty("found").GetBoolean());
 
-        var reconciled = (await ArtKit.Send(admin, "/api/art/admin/reconcile", new { provider = "nga" })).Body.GetProperty("data");
+        var reconciled = (await Send(admin, "/api/art/admin/reconcile", new { provider = "nga" })).Body.GetProperty("data");
         Assert.Equal((1, 2), (reconciled.GetProperty("approved").GetInt32(), reconciled.GetProperty("removed").GetInt32()));
         Assert.Equal(["nga-1"], await ArtKit.Shown(paired));
-        var decisions = (await ArtKit.Send(admin, "/api/art/admin/export")).Body.GetProperty("data").GetProperty("decisions");
+        var decisions = (await Send(admin, "/api/art/admin/export")).Body.GetProperty("data").GetProperty("decisions");
         Assert.Equal("quarantined", decisions.GetProperty("nga-3").GetProperty("status").GetString());
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(admin, "/api/art/admin/reconcile", new { provider = "met" })).Status);
-        Assert.Equal(HttpStatusCode.BadRequest, (await ArtKit.Send(admin, "/api/art/admin/recheck", new { id = "no-such-work" })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(admin, "/api/art/admin/reconcile", new { provider = "met" })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(admin, "/api/art/admin/recheck", new { id = "no-such-work" })).Status);
     }
 }
 
@@ -463,12 +464,6 @@ internal static class ArtKit
         return root;
     }
 
-    public static async Task<(HttpStatusCode Status, JsonElement Body)> Send(HttpClient client, string url, object? body = null)
-    {
-        using var response = body is null ? await client.GetAsync(url) : await client.PostAsJsonAsync(url, body);
-        var text = await response.Content.ReadAsStringAsync();
-        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement);
-    }
 
     public static string[] Ids(JsonElement works) => works.EnumerateArray().Select(work => work.GetProperty("id").GetString()!).ToArray();
 

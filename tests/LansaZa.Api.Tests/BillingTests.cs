@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using static LansaZa.Api.Tests.Http;
 
 namespace LansaZa.Api.Tests;
 
@@ -73,11 +74,5 @@ public sealed class BillingTests : IClassFixture<BillingTests.Fixture>
         var account = app.Client("127.0.0.1");
         account.DefaultRequestHeaders.Add("X-LansaZa-Account", created.GetProperty("data").GetProperty("item2").GetString());
         return (account, paired.DisplayId);
-    }
-
-    private static async Task<(HttpStatusCode Status, JsonElement Body)> Post(HttpClient client, string url, object? body = null)
-    {
-        using var response = await client.PostAsJsonAsync(url, body ?? new { });
-        return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
     }
 }

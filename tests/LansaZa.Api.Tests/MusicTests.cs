@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using static LansaZa.Api.Tests.Http;
 
 namespace LansaZa.Api.Tests;
 
@@ -41,7 +42,7 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
         Assert.Equal(JsonValueKind.Null, stopped.GetProperty("track").ValueKind);
         Assert.Equal(0.25, stopped.GetProperty("volume").GetDouble());
         // With the track gone, play has nothing to play.
-        Assert.Equal(HttpStatusCode.Conflict, (await Send(paired.Remote, "/api/music/control", new { action = "play" })).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await Post(paired.Remote, "/api/music/control", new { action = "play" })).Status);
     }
 
     [Fact]
@@ -60,7 +61,7 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
     public async Task MusicCastRelaysPhoneAudioToTheDisplayUntilStopped()
     {
         var paired = await app.PairAsync();
-        var (status, start) = await Send(paired.Remote, "/api/music/cast/start");
+        var (status, start) = await Post(paired.Remote, "/api/music/cast/start");
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("pcm-s16le", start.GetProperty("data").GetProperty("format").GetString());
         var id = start.GetProperty("data").GetProperty("id").GetString()!;
@@ -79,7 +80,7 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
             Assert.True(live.GetProperty("hasSignal").GetBoolean());
             Assert.True(live.GetProperty("receiverConnected").GetBoolean());
 
-            var (stopStatus, stopped) = await Send(paired.Remote, $"/api/music/cast/{id}/stop");
+            var (stopStatus, stopped) = await Post(paired.Remote, $"/api/music/cast/{id}/stop");
             Assert.Equal(HttpStatusCode.OK, stopStatus);
             Assert.Equal(JsonValueKind.Null, stopped.GetProperty("data").GetProperty("live").ValueKind);
             // Stopping ends both the phone's upload and the Display's stream.
@@ -107,12 +108,12 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
         Assert.Equal("loading", embedded.GetProperty("status").GetString());
         var id = embedded.GetProperty("id").GetString();
 
-        var (reportStatus, report) = await Send(paired.Display, $"/api/music/provider/{id}/status", new { status = "playing" });
+        var (reportStatus, report) = await Post(paired.Display, $"/api/music/provider/{id}/status", new { status = "playing" });
         Assert.Equal(HttpStatusCode.OK, reportStatus);
         Assert.True(report.GetProperty("data").GetProperty("playing").GetBoolean());
         Assert.Equal("playing", report.GetProperty("data").GetProperty("embedded").GetProperty("status").GetString());
 
-        var paused = (await Command(paired, "music.provider.pause")).Json.GetProperty("data").GetProperty("state").GetProperty("music").GetProperty("embedded");
+        var paused = (await Command(paired, "music.provider.pause")).Body.GetProperty("data").GetProperty("state").GetProperty("music").GetProperty("embedded");
         Assert.Equal("pause", paused.GetProperty("intent").GetString());
         Assert.Equal(2, paused.GetProperty("commandRevision").GetInt64());
         var (stopStatus, stopped) = await Command(paired, "music.provider.stop");
@@ -184,14 +185,14 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
         Assert.Equal(HttpStatusCode.Unauthorized, (await paired.Display.GetAsync($"/api/music/stream/{id}?lease={new string('a', 48)}")).StatusCode);
 
         // A lease ends with the credential it was issued to.
-        Assert.Equal(HttpStatusCode.OK, (await Send(guest, "/api/remotes/leave")).Status);
+        Assert.Equal(HttpStatusCode.OK, (await Post(guest, "/api/remotes/leave")).Status);
         Assert.Equal(HttpStatusCode.Unauthorized, (await paired.Display.GetAsync(guestUrl)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await paired.Display.GetAsync(displayUrl)).StatusCode);
 
         // A new track ends every lease for the one it replaced.
         var next = await UploadAsync(paired, Audio("OggS"));
         Assert.Equal(HttpStatusCode.Unauthorized, (await paired.Display.GetAsync(displayUrl)).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await Send(paired.Display, $"/api/music/source/{id}")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await Post(paired.Display, $"/api/music/source/{id}")).Status);
         Assert.Equal(HttpStatusCode.OK, (await paired.Display.GetAsync(await LeaseAsync(paired.Display, next))).StatusCode);
     }
 
@@ -225,9 +226,9 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
         // A new cast replaces the first: its listener ends and its id is stale.
         var next = await StartCastAsync(paired);
         Assert.Equal(0, await (await listener.Content.ReadAsStreamAsync()).ReadAsync(new byte[1], Soon()));
-        Assert.Equal(HttpStatusCode.Conflict, (await Send(paired.Remote, $"/api/music/cast/{first}/stop")).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await Post(paired.Remote, $"/api/music/cast/{first}/stop")).Status);
         using (var stale = await Listen(paired, first)) Assert.Equal(HttpStatusCode.Conflict, stale.StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Send(paired.Remote, $"/api/music/cast/{next}/stop")).Status);
+        Assert.Equal(HttpStatusCode.OK, (await Post(paired.Remote, $"/api/music/cast/{next}/stop")).Status);
     }
 
     [Fact]
@@ -239,8 +240,8 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
 
         var old = await OpenProviderAsync(paired, "spotify:album:1DFixLWuPkv3KT3TnV35m3");
         var current = await OpenProviderAsync(paired, "https://open.spotify.com/playlist/37i9dQZF1DXcBWIGoYBM5M");
-        Assert.Equal(HttpStatusCode.Conflict, (await Send(paired.Display, $"/api/music/provider/{old}/status", new { status = "ready" })).Status);
-        Assert.Equal(HttpStatusCode.BadRequest, (await Send(paired.Display, $"/api/music/provider/{current}/status", new { status = "buffering" })).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await Post(paired.Display, $"/api/music/provider/{old}/status", new { status = "ready" })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Post(paired.Display, $"/api/music/provider/{current}/status", new { status = "buffering" })).Status);
     }
 
     // ---- helpers ----
@@ -262,18 +263,16 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
 
     private static CancellationToken Soon() => new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
 
-    private static async Task<(HttpStatusCode Status, JsonElement Json)> Read(HttpResponseMessage response) =>
+    private static async Task<(HttpStatusCode Status, JsonElement Body)> Read(HttpResponseMessage response) =>
         (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
 
-    private static async Task<(HttpStatusCode Status, JsonElement Json)> Send(HttpClient client, string url, object? body = null) =>
-        await Read(await client.PostAsJsonAsync(url, body ?? new { }));
 
-    private static Task<(HttpStatusCode Status, JsonElement Json)> Command(Paired paired, string type, object? payload = null) =>
-        Send(paired.Remote, "/api/command", new { type, payload });
+    private static Task<(HttpStatusCode Status, JsonElement Body)> Command(Paired paired, string type, object? payload = null) =>
+        Post(paired.Remote, "/api/command", new { type, payload });
 
     private static async Task<JsonElement> Control(Paired paired, object body)
     {
-        var (status, json) = await Send(paired.Remote, "/api/music/control", body);
+        var (status, json) = await Post(paired.Remote, "/api/music/control", body);
         Assert.Equal(HttpStatusCode.OK, status);
         return json.GetProperty("data");
     }
@@ -287,14 +286,14 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
 
     private static async Task<string> LeaseAsync(HttpClient client, string trackId)
     {
-        var (status, json) = await Send(client, $"/api/music/source/{trackId}");
+        var (status, json) = await Post(client, $"/api/music/source/{trackId}");
         Assert.Equal(HttpStatusCode.OK, status);
         return json.GetProperty("data").GetProperty("streamUrl").GetString()!;
     }
 
     private static async Task<string> StartCastAsync(Paired paired)
     {
-        var (status, json) = await Send(paired.Remote, "/api/music/cast/start");
+        var (status, json) = await Post(paired.Remote, "/api/music/cast/start");
         Assert.Equal(HttpStatusCode.OK, status);
         return json.GetProperty("data").GetProperty("id").GetString()!;
     }
@@ -335,9 +334,9 @@ public sealed class MusicTests : IClassFixture<TestAppFixture>
 
     private async Task<HttpClient> JoinGuestAsync(Paired paired)
     {
-        var (_, invite) = await Send(paired.Remote, "/api/remotes/invite");
+        var (_, invite) = await Post(paired.Remote, "/api/remotes/invite");
         var guest = app.Client();
-        var (status, joined) = await Send(guest, "/api/remotes/join", new { inviteCode = invite.GetProperty("data").GetProperty("inviteCode").GetString() });
+        var (status, joined) = await Post(guest, "/api/remotes/join", new { inviteCode = invite.GetProperty("data").GetProperty("inviteCode").GetString() });
         Assert.Equal(HttpStatusCode.OK, status);
         guest.DefaultRequestHeaders.Add("X-LansaZa-Token", joined.GetProperty("token").GetString());
         return guest;

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.WebUtilities;
+using static LansaZa.Api.Tests.Http;
 
 namespace LansaZa.Api.Tests;
 
@@ -135,11 +136,5 @@ public sealed class SpotifyTests : IClassFixture<SpotifyTests.Fixture>
         display.DefaultRequestHeaders.Add("X-LansaZa-DisplayId", paired.DisplayId);
         display.DefaultRequestHeaders.Add("X-LansaZa-DisplaySecret", paired.Secret);
         return display;
-    }
-
-    private static async Task<(HttpStatusCode Status, JsonElement Body)> Send(HttpClient client, string url, object? body = null)
-    {
-        using var response = body is null ? await client.GetAsync(url) : await client.PostAsJsonAsync(url, body);
-        return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
     }
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -72,4 +73,17 @@ public sealed class TestAppFixture : IDisposable
 {
     internal TestApp App { get; } = new();
     public void Dispose() => App.Dispose();
+}
+
+/// <summary>Status and JSON body (default when empty): GET without a body, else POST as JSON.</summary>
+internal static class Http
+{
+    public static async Task<(HttpStatusCode Status, JsonElement Body)> Send(HttpClient client, string url, object? body = null)
+    {
+        using var response = body is null ? await client.GetAsync(url) : await client.PostAsJsonAsync(url, body);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
+    }
+
+    public static Task<(HttpStatusCode Status, JsonElement Body)> Post(HttpClient client, string url, object? body = null) => Send(client, url, body ?? new { });
 }
