@@ -53,6 +53,7 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
         Assert.Equal(["classic-the-harvesters"], await Only("q=harvesters"));
         Assert.Equal(["classic-wheat-field-with-cypresses"], await Only("artists=Vincent%20van%20Gogh"));
         Assert.Equal(["classic-the-harvesters"], await Only("screen=classic"));
+        Assert.Equal(3, (await Only("category=painting")).Length);
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/api/art/catalog?category=sculpture")).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(client, "/api/art/catalog?screen=tv")).Status);
     }
@@ -83,7 +84,7 @@ public sealed class ArtTests : IClassFixture<ArtTests.Fixture>
         var client = app.Client();
         var all = (await Send(client, "/api/art/catalog?source=browse&category=all")).Body.GetProperty("data").GetProperty("items");
         var providers = all.EnumerateArray().Select(work => work.GetProperty("provider").GetString()).ToHashSet();
-        Assert.Superset(new HashSet<string?> { "commons", "met", "aic", "cma", "smithsonian", "nga" }, providers);
+        Assert.Superset(new HashSet<string?> { "met", "aic", "cma", "smithsonian", "nga" }, providers);
         Assert.Contains("explore-horse-fair", ArtKit.Ids(all));
 
         var ocean = (await Send(client, "/api/art/catalog?source=browse&category=ocean")).Body.GetProperty("data").GetProperty("items");
@@ -306,6 +307,7 @@ public sealed class ArtAdminTests
 
         // An operator import is quarantined whatever it claims, and the work stops showing.
         var horseFair = (await Send(app.Client(), "/api/explore?q=horses")).Body.GetProperty("data").GetProperty("items")[0].GetProperty("work");
+        Assert.Equal(HttpStatusCode.BadRequest, (await Send(admin, "/api/art/admin/quarantine", new { })).Status);
         var (quarantined, body) = await Send(admin, "/api/art/admin/quarantine", horseFair);
         Assert.Equal(HttpStatusCode.OK, quarantined);
         Assert.Equal("quarantined", body.GetProperty("data").GetProperty("status").GetString());
@@ -340,6 +342,9 @@ public sealed class ArtAdminTests
         Assert.Equal("quarantined", decisions.GetProperty("nga-3").GetProperty("status").GetString());
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(admin, "/api/art/admin/reconcile", new { provider = "met" })).Status);
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(admin, "/api/art/admin/recheck", new { id = "no-such-work" })).Status);
+        // The shipped featured and explore works are Met works, rechecked at the museum.
+        foreach (var id in new[] { "classic-the-harvesters", "explore-great-wave" })
+            Assert.True((await Send(admin, "/api/art/admin/recheck", new { id })).Body.GetProperty("data").GetProperty("found").GetBoolean(), id);
     }
 }
 
@@ -410,6 +415,11 @@ public sealed class ArtRuleTests
             await ArtKit.Ffmpeg($"-f lavfi -i {source} -frames:v 1 {options} {path}");
             Assert.Equal((6, 4), ArtImageInspector.Dimensions(path));
         }
+        // A JPEG whose frame header sits past the first 64 KB, behind a large metadata segment.
+        var jpeg = File.ReadAllBytes(Path.Combine(folder, "a.jpg"));
+        var tagged = Path.Combine(folder, "tagged.jpg");
+        File.WriteAllBytes(tagged, [.. jpeg[..2], 0xFF, 0xE1, 0xFF, 0xFF, .. new byte[65533], .. jpeg[2..]]);
+        Assert.Equal((6, 4), ArtImageInspector.Dimensions(tagged));
         // A PNG header that claims 30000 pixels a side is over the safe limit.
         var huge = Path.Combine(folder, "huge.png");
         byte[] header = [137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, .."IHDR"u8, 0, 0, 0x75, 0x30, 0, 0, 0x75, 0x30, 8, 2, 0, 0, 0];

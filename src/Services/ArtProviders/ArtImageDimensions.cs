@@ -19,11 +19,11 @@ public static partial class ArtImageInspector
             if(b.Slice(12,4).SequenceEqual("VP8X"u8))return Bound((b[24]|b[25]<<8|b[26]<<16)+1,(b[27]|b[28]<<8|b[29]<<16)+1);
         }
         if(n>=4&&b[0]==0xFF&&b[1]==0xD8)
-            // Segments are walked from the start; SOF0-SOF15 hold the size, except DHT (C4), JPG (C8) and DAC (CC).
-            for(var i=2;i+9<n&&b[i]==0xFF;)
-            {var marker=b[i+1];if(marker==0xFF){i++;continue;}
-             if(marker>=0xC0&&marker<=0xCF&&marker is not(0xC4 or 0xC8 or 0xCC))return Bound(BinaryPrimitives.ReadUInt16BigEndian(b[(i+7)..]),BinaryPrimitives.ReadUInt16BigEndian(b[(i+5)..]));
-             i+=2+BinaryPrimitives.ReadUInt16BigEndian(b[(i+2)..]);}
+            // Segments are walked through the file, seeking past each one; SOF0-SOF15 hold the size, except DHT (C4), JPG (C8) and DAC (CC).
+            for(var (i,s)=(2L,new byte[9]);stream.Seek(i,SeekOrigin.Begin)==i&&stream.ReadAtLeast(s,9,false)==9&&s[0]==0xFF;)
+            {var marker=s[1];if(marker==0xFF){i++;continue;}
+             if(marker>=0xC0&&marker<=0xCF&&marker is not(0xC4 or 0xC8 or 0xCC))return Bound(BinaryPrimitives.ReadUInt16BigEndian(s.AsSpan(7)),BinaryPrimitives.ReadUInt16BigEndian(s.AsSpan(5)));
+             i+=2+BinaryPrimitives.ReadUInt16BigEndian(s.AsSpan(2));}
         throw new InvalidDataException("Artwork is not a readable JPEG, PNG or WebP image.");
     }
 }

@@ -167,7 +167,7 @@ public static class ArtReviewEndpoints
         {
             var work = await ctx.Request.ReadFromJsonAsync<ArtWork>(cancellationToken: ctx.RequestAborted);
             // The Id must be 1 to 220 characters long.
-            if (work is null || work.Id.Length is < 1 or > 220)
+            if (work is null || work.Id?.Length is null or < 1 or > 220)
                 return Error(400, "Candidate artwork required.");
             var existing = art.Reviews.Get(work.Id);
             // The cached entry for the old record is dropped before Observe replaces it.
