@@ -88,8 +88,8 @@ internal static class ApiHelpers
     {
         using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
         var root = doc.RootElement;
-        var codeRaw = root.TryGetProperty("code", out var c) ? c.GetString() : null;
-        var label = root.TryGetProperty("label", out var l) ? l.GetString() : null;
+        var codeRaw = TryGetString(root, "code");
+        var label = TryGetString(root, "label");
 
         // Non-digits are dropped first, so "123 456" and "123-456" both become "123456".
         var code = new string((codeRaw ?? "").Trim().Where(char.IsDigit).ToArray());

@@ -129,6 +129,7 @@ public static class Endpoints
                 return ApiHelpers.JsonErr(403, "Only the principal Remote can disconnect the screen");
 
             display.Pairing.Reset();
+            display.Batches.Cancel();
             display.Images.ClearAll();
             display.MusicFiles.ClearAll();
             display.ClearNetworkBindings();

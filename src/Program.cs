@@ -10,6 +10,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.HttpOverrides;
+using LansaZa.Api;
 using LansaZa.Api.Models;
 using LansaZa.Api.Services;
 using LansaZa.Api.Services.ArtProviders;
@@ -251,6 +252,7 @@ internal class Program
             if (string.IsNullOrWhiteSpace(galleryId)) return Error(400, "galleryId required");
             if (!gallery.TryGet(d.DisplayId, galleryId, out var item)) return Error(404, "galleryId not found");
             var selectionExpired = false;
+            var mediaMissing = false;
             d.State.Update(st =>
             {
                 if (!d.Pairing.TokenEquals(token))
@@ -258,21 +260,21 @@ internal class Program
                     selectionExpired = true;
                     return st;
                 }
+                if (!d.Images.TryGet(item.Item1, out var media))
+                {
+                    mediaMissing = true;
+                    return st;
+                }
                 st.LastCommand = new LastCommand { Type = "gallery.select", AtMs = NowMs() };
                 st.LastUpdatedAt = NowMs();
                 st.Mode = "media";
-                if (!d.Images.TryGet(item.Item1, out var media))
-                {
-                    selectionExpired = true;
-                    return st;
-                }
                 st.Current = new DisplayCurrent(item.Item1, media.Filename, media.Version, media.ContentType);
                 st.Gallery = null;
                 st.Art = null;
                 st.UpdatedAtMs = NowMs();
                 return st;
             });
-            return selectionExpired ? Error(401, "Pairing expired") : Data(null);
+            return selectionExpired ? Error(401, "Pairing expired") : mediaMissing ? Error(404, "galleryId not found") : Data(null);
         });
 
         app.MapGet("/api/gallery/thumb/{galleryId}", (HttpContext ctx, string galleryId, DisplayRegistry reg, GalleryService gallery) =>
@@ -629,12 +631,12 @@ internal class Program
                             badRequestMessage = "image.set has no streamId and no prior upload exists for this display";
                             break;
                         }
-                        st.Mode = "media";
                         if (!d.Images.TryGet(imageId, out var image))
                         {
                             badRequestMessage = "Media not found";
                             break;
                         }
+                        st.Mode = "media";
                         st.Current = new DisplayCurrent(imageId, image.Filename, image.Version, image.ContentType);
                         st.Playback = new PlaybackDto();
                         st.Gallery = null;
@@ -1615,8 +1617,9 @@ internal class Program
         if (plans.Enabled && hasAccount && account is null) return Error(401, "Enter your screen plan recovery key.");
         using var doc = await JsonDocument.ParseAsync(ctx.Request.Body);
         var root = doc.RootElement;
-        var code = root.TryGetProperty("code", out var c) ? c.GetString() : null;
-        var label = root.TryGetProperty("label", out var l) ? l.GetString() : null;
+        if (root.ValueKind != JsonValueKind.Object) return Error(400, "Invalid code (must be 6 digits)");
+        var code = ApiHelpers.TryGetString(root, "code");
+        var label = ApiHelpers.TryGetString(root, "label");
         string? planScreenId = null;
         if (account is not null && root.TryGetProperty("planScreenId", out var requestedId) &&
             requestedId.ValueKind == JsonValueKind.String &&
@@ -1711,7 +1714,18 @@ internal class Program
 
     internal static bool SameOrAdjacentLanBlock(IPAddress displaySeenIp, IPAddress remoteIp)
     {
-        if (IsPrivateOrLocalIp(displaySeenIp)) return IsPrivateOrLocalIp(remoteIp);
+        if (IsPrivateOrLocalIp(displaySeenIp))
+        {
+            if (!IsPrivateOrLocalIp(remoteIp)) return false;
+            // A loopback address is this server's own machine, whose LAN block is not known here.
+            if (IPAddress.IsLoopback(displaySeenIp) || IPAddress.IsLoopback(remoteIp)) return true;
+            // IPv4 addresses share a /24 block or sit in the next one (192.168.0.x and 192.168.1.x);
+            // IPv6 addresses share a /64.
+            var display = displaySeenIp.MapToIPv6().GetAddressBytes();
+            var remote = remoteIp.MapToIPv6().GetAddressBytes();
+            var v4 = displaySeenIp.MapToIPv6().IsIPv4MappedToIPv6;
+            return display.AsSpan(0, v4 ? 14 : 8).SequenceEqual(remote.AsSpan(0, v4 ? 14 : 8)) && (!v4 || Math.Abs(display[14] - remote[14]) <= 1);
+        }
         return string.Equals(displaySeenIp.ToString(), remoteIp.ToString(), StringComparison.Ordinal);
     }
 

@@ -10,7 +10,7 @@ public sealed class DrawingSession
     private readonly object _gate = new();
     private readonly List<DrawingStroke> _strokes = [];
     private readonly List<DrawingEvent> _events = [];
-    private readonly Dictionary<string, DrawingReply> _requests = [];
+    private readonly OrderedDictionary<string, DrawingReply> _requests = [];
     private TaskCompletionSource<bool> _changed = Signal();
     private string _canvasId = Guid.NewGuid().ToString("N");
     private string _background = "#f4f2ed";
@@ -179,7 +179,7 @@ public sealed class DrawingSession
             }
             var reply = new DrawingReply(_canvasId, _revision);
             _requests[key] = reply;
-            if (_requests.Count > 512) _requests.Remove(_requests.Keys.First());
+            if (_requests.Count > 512) _requests.RemoveAt(0);
             return reply;
         }
     }

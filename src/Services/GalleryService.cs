@@ -77,6 +77,8 @@ public sealed class GalleryService
     }
 
     public void RenameStream(string displayId, string streamId, string filename) {
+        displayId = (displayId ?? "").Trim();
+        if (string.IsNullOrWhiteSpace(displayId)) displayId = "default";
         if (_byDisplay.TryGetValue(displayId, out var bucket)) {
             // Compares against the value just read, so an entry changed meanwhile is left as it
             // is.
@@ -85,6 +87,8 @@ public sealed class GalleryService
     }
 
     public void RemoveStreams(string displayId, IReadOnlySet<string> streams) {
+        displayId = (displayId ?? "").Trim();
+        if (string.IsNullOrWhiteSpace(displayId)) displayId = "default";
         if (_byDisplay.TryGetValue(displayId, out var bucket)) foreach (var kvp in bucket) if (streams.Contains(kvp.Value.StreamId)) bucket.TryRemove(kvp.Key, out _);
     }
 

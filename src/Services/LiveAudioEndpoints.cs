@@ -206,8 +206,8 @@ public static class LiveAudioEndpoints
                 if (state.Music.Live?.Id != id) return state;
                 found = true;
                 var now = Now();
-                // Only the state is rewritten here; the Source object itself is not stopped in
-                // this handler.
+                // Only the state is rewritten here; State.Update then stops the Source, whose
+                // id the state no longer names.
                 state.Music = new MusicState
                 {
                     Volume = state.Music.Volume,

@@ -88,7 +88,9 @@ public sealed class MediaBatchSession
         // A null member shares the "" lane, but the lane still records the member as null.
         var member = memberId ?? "";
         // At most 4096 ids are tracked. An id is bound to the first member that registers it until
-        // Cancel clears the owners.
+        // Cancel clears the owners, or until room is needed and no lane holds it active any more.
+        if (_owners.Count >= 4096 && !_owners.ContainsKey(id))
+            foreach (var owner in _owners) if (!IsActive(owner.Key)) _owners.TryRemove(owner);
         if (_owners.Count >= 4096 && !_owners.ContainsKey(id)) return false;
         if (_owners.GetOrAdd(id, member) != member) return false;
         return _lanes.GetOrAdd(member, _ => new()).Register(id, order, memberId, mayRegister);

@@ -91,7 +91,7 @@ public static class MusicEndpoints
             if (auth.Error is not null) return auth.Error;
             MusicControl? request;
             try { request = await context.Request.ReadFromJsonAsync<MusicControl>(context.RequestAborted); }
-            catch (System.Text.Json.JsonException) { return Error(400, "Invalid music control."); }
+            catch (Exception e) when (e is System.Text.Json.JsonException or InvalidOperationException) { return Error(400, "Invalid music control."); }
             if (request is null || request.Action is not ("play" or "pause" or "stop" or "volume" or "seek"))
                 return Error(400, "Unknown music action.");
             if (request.Action == "volume" && (request.Volume is null || !double.IsFinite(request.Volume.Value) || request.Volume < 0 || request.Volume > 1))

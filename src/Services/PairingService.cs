@@ -174,7 +174,7 @@ public sealed class PairingService(TimeProvider? clock = null)
             member = null;
             // The member count is checked again because another remote may have joined since the
             // invite was created.
-            if (Owner(state) == null || state.Members.Count >= MaxRemotes || !InvitationMatches(state, inviteCode!)) return false;
+            if (Owner(state) == null || state.Members.Count >= MaxRemotes || !InvitationMatches(state, inviteCode ?? "")) return false;
             member = Member(token, "guest", label, ip, Now);
             state.Members.Add(token, member);
             // Clearing here makes each invite single-use.
@@ -376,7 +376,7 @@ public sealed class PairingService(TimeProvider? clock = null)
             if (!state.Members.TryGetValue(token, out var member)) return null;
             var owner = Owner(state);
             var guest = state.Members.Values.FirstOrDefault(value => value.Role == "guest");
-            return new { displayId, id = member.Id, role = member.Role, label = member.Label, maxRemotes = MaxRemotes, connectedRemotes = state.Members.Count, ownerLabel = owner?.Label, guest = guest is null ? null : new { id = guest.Id, label = guest.Label, joinedAtMs = guest.JoinedAtMs }, inviteActive = true, takeover = Pending(state), accessRevision = state.AccessRevision, canInvite = member.Role == "owner" && state.Members.Count < MaxRemotes, inviteExpiresAtMs = member.Role == "owner" && state.InviteExpiresAtMs > Now ? state.InviteExpiresAtMs : null };
+            return new { displayId, id = member.Id, role = member.Role, label = member.Label, maxRemotes = MaxRemotes, connectedRemotes = state.Members.Count, ownerLabel = owner?.Label, guest = guest is null ? null : new { id = guest.Id, label = guest.Label, joinedAtMs = guest.JoinedAtMs }, inviteActive = state.InviteHash is not null && state.InviteExpiresAtMs > Now, takeover = Pending(state), accessRevision = state.AccessRevision, canInvite = member.Role == "owner" && state.Members.Count < MaxRemotes, inviteExpiresAtMs = member.Role == "owner" && state.InviteExpiresAtMs > Now ? state.InviteExpiresAtMs : null };
         }
     }
 

@@ -38,8 +38,11 @@ public static class PrivatePhotoEndpoints
             {
                 // This is a 24-second long poll. On timeout or client abort the delivery is
                 // released so the next poll can call Listen again, and a 204 tells the Display to
-                // poll again.
-                var packet = await delivery.Packet.Task.WaitAsync(TimeSpan.FromSeconds(24), ctx.RequestAborted);
+                // poll again. A delivery a sender has reserved is still uploading, so the poll
+                // waits on until the packet arrives or the sender's own deadline releases it.
+                byte[] packet;
+                try { packet = await delivery.Packet.Task.WaitAsync(TimeSpan.FromSeconds(24), ctx.RequestAborted); }
+                catch (TimeoutException) when (delivery.Reserved) { packet = await delivery.Packet.Task.WaitAsync(ctx.RequestAborted); }
                 // The session can be closed, expire or lose its sender's pairing while this
                 // request waits, so it is checked again before the packet is handed out.
                 if (!relay.IsActive(channel, display.Pairing.TokenEquals)) return Error(409, "Private photo session ended.");

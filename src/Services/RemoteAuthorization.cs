@@ -66,7 +66,7 @@ internal static class RemoteAuthorization
     {
         if (IsPrivateIp(displaySeenIp))
         {
-            return IsPrivateIp(remoteIp);
+            return Program.SameOrAdjacentLanBlock(displaySeenIp, remoteIp);
         }
         // Public addresses must match exactly by their text form.
         return string.Equals(displaySeenIp.ToString(), remoteIp.ToString(), StringComparison.Ordinal);

@@ -137,7 +137,7 @@ public static class RemoteEndpoints
             if (ctx.Request.ContentLength > 2048) return Error(400, "Invitation request is too large");
             JoinRequest? request;
             try { request = await ctx.Request.ReadFromJsonAsync<JoinRequest>(ctx.RequestAborted); }
-            catch (JsonException) { return Error(400, "Enter a valid invitation"); }
+            catch (Exception e) when (e is JsonException or InvalidOperationException or BadHttpRequestException) { return Error(400, "Enter a valid invitation"); }
             var invite = request?.InviteCode?.Trim() ?? "";
             // Only lowercase hex after the prefix matches, exactly 48 characters.
             if (!System.Text.RegularExpressions.Regex.IsMatch(invite, "^invite_[a-f0-9]{48}$")) return Error(400, "Enter the invitation from the principal Remote");

@@ -313,12 +313,14 @@ public sealed class DisplayTests : IClassFixture<TestAppFixture>
     [Fact]
     public async Task RouterModeKeepsRemotesOnTheDisplaysNetwork()
     {
-        // Display on a LAN: any private address is the same network, a public one is not.
+        // Display on a LAN: its block and the next are the same network, another private block or a public address is not.
         var (_, lanCode) = await RegisterAsync(app, "192.168.1.50");
+        await Expect(403, app.Client("10.1.2.3").PostAsJsonAsync("/api/pair", new { code = lanCode }));
         var refused = await Expect(403, app.Client("203.0.113.9").PostAsJsonAsync("/api/pair", new { code = lanCode }));
         Assert.Contains("LAN-only", refused.GetProperty("message").GetString());
         var lanToken = (await Expect(200, app.Client("192.168.1.20").PostAsJsonAsync("/api/pair", new { code = lanCode }))).GetProperty("token").GetString()!;
-        await Expect(200, Remote(app, "10.1.2.3", lanToken).GetAsync("/api/state"));
+        await Expect(200, Remote(app, "192.168.2.3", lanToken).GetAsync("/api/state"));
+        await Expect(403, Remote(app, "10.1.2.3", lanToken).GetAsync("/api/state"));
         var denied = await Expect(403, Remote(app, "203.0.113.9", lanToken).PostAsJsonAsync("/api/command", new { type = "fullscreen.request" }));
         Assert.Contains("LAN-only", denied.GetProperty("error").GetString());
 

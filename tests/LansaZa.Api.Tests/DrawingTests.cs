@@ -80,6 +80,12 @@ public sealed class MediaDrawingTests(MediaFixture fixture) : IClassFixture<Medi
         Assert.Equal(200, (await Draw(p.Remote, Stroke("append", canvas, "s0", 1, [[5, 5]]))).Status);
         Assert.Equal(200, (await Draw(p.Remote, new { op = "undo", requestId = "undo", canvasId = canvas })).Status);
         Assert.Equal(200, (await Draw(p.Remote, Stroke("after-undo", canvas, "s300", 0, [[1, 1]]))).Status);
+
+        // Past the 512 replies kept for retries, a retried undo still removes only one stroke.
+        for (var i = 0; i < 210; i++) await Draw(p.Remote, new { op = "background", requestId = $"b{i}", canvasId = canvas, color = "#ffffff" });
+        Assert.Equal(200, (await Draw(p.Remote, new { op = "undo", requestId = "late-undo", canvasId = canvas })).Status);
+        Assert.Equal(200, (await Draw(p.Remote, new { op = "undo", requestId = "late-undo", canvasId = canvas })).Status);
+        Assert.Equal(299, (await p.Display.GetAsync("/api/drawing").Json()).Json.At("drawing.strokes").GetArrayLength());
     }
 }
 

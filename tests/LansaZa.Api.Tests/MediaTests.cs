@@ -159,6 +159,18 @@ public sealed class MediaUploadTests(MediaFixture fixture) : IClassFixture<Media
         var request = new HttpRequestMessage(HttpMethod.Post, "/api/upload/image") { Content = new ByteArrayContent(MediaHelp.Jpeg()) };
         request.Headers.Add("X-Variant", "progressive");
         Assert.Equal(400, (await p.Remote.SendAsync(request).Json()).Status);
+
+        // Batch ids that no upload holds any more make room: 4096 refused parts do not lock out a new batch.
+        for (var i = 0; i < 4096; i++)
+        {
+            using var empty = new HttpRequestMessage(HttpMethod.Post, "/api/upload/image")
+            {
+                Content = new MultipartFormDataContent { { new StringContent($"n{i}"), "batchId" }, { new StringContent("0"), "index" }, { new StringContent("1"), "total" } }
+            };
+            empty.Headers.Add("X-Variant", "progressive");
+            (await p.Remote.SendAsync(empty)).Dispose();
+        }
+        Assert.Equal(200, (await Part("b3", 0, 1, 6)).Status);
     }
 
     [Fact] // Upload limits: type sniffing, HEIC, empty files, previews; refused uploads leave nothing stored.
@@ -356,6 +368,10 @@ public sealed class MediaUploadTests(MediaFixture fixture) : IClassFixture<Media
 
         Assert.Equal(first, await p.Remote.GetByteArrayAsync(new Uri(entries[1].Str("thumbUrl")!).PathAndQuery));
         Assert.Equal(404, (await p.Remote.PostAsJsonAsync("/api/gallery/select", new { galleryId = "g_missing" }).Json()).Status);
+        // An entry whose photo the screen has since cleared is not found, and the screen stays as it is.
+        await p.Remote.PostAsJsonAsync("/api/command", new { type = "image.clear" });
+        Assert.Equal(404, (await p.Remote.PostAsJsonAsync("/api/gallery/select", new { galleryId = entries[1].Str("id") }).Json()).Status);
+        Assert.Equal("idle", (await p.State()).Str("mode"));
     }
 
     /// <summary>A request body that sends its first bytes, then waits before finishing.</summary>
@@ -426,6 +442,24 @@ public sealed class MediaPrivatePhotoTests(MediaPrivateFixture fixture) : IClass
         return content;
     }
 
+    /// <summary>A packet whose bytes follow its headers only once release completes.</summary>
+    private sealed class LatePacket : HttpContent
+    {
+        private readonly byte[] bytes;
+        private readonly Task release;
+        public LatePacket(byte[] bytes, Task release) { (this.bytes, this.release) = (bytes, release); Headers.ContentType = new("application/octet-stream"); }
+        protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context)
+        {
+            await release;
+            await stream.WriteAsync(bytes);
+        }
+        protected override bool TryComputeLength(out long length)
+        {
+            length = bytes.Length;
+            return true;
+        }
+    }
+
     /// <summary>Sends until the Display's receive poll is listening (425 means it is not there yet).</summary>
     private static async Task<Task<HttpResponseMessage>> SendWhileListening(HttpClient sender, string channel, byte[] packet, Task listening)
     {
@@ -461,6 +495,20 @@ public sealed class MediaPrivatePhotoTests(MediaPrivateFixture fixture) : IClass
         Assert.Equal(HttpStatusCode.NoContent, (await p.Display.GetAsync($"/api/private-photos/{channel}/status")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await p.Display.PostAsync($"/api/private-photos/{channel}/close", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await p.Display.GetAsync($"/api/private-photos/{channel}/status")).StatusCode);
+
+        // A sender that reserves mid-poll may upload for longer than the poll's 24 seconds (the
+        // redirect-following client would buffer the body whole, so this one streams it).
+        var slow = Channel();
+        await p.Display.PostAsync($"/api/private-photos/{slow}/open", null);
+        var slowReceive = p.Display.GetAsync($"/api/private-photos/{slow}/receive");
+        await Task.Delay(1000);
+        var streaming = app.CreateClient(new() { AllowAutoRedirect = false });
+        streaming.DefaultRequestHeaders.Add("X-LansaZa-Token", p.Token);
+        var slowSend = streaming.PostAsync($"/api/private-photos/{slow}/send", new LatePacket(packet, Task.Delay(TimeSpan.FromSeconds(25))));
+        using var late = await slowReceive;
+        Assert.Equal(packet, await late.Content.ReadAsByteArrayAsync());
+        await p.Display.PostAsync($"/api/private-photos/{slow}/close", null);
+        (await slowSend).Dispose();
     }
 
     [Fact] // Private-photo channel rules: who may open, send, confirm and clear; legacy uploads are off.

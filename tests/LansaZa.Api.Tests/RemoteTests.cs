@@ -44,6 +44,7 @@ public sealed class RemoteTests : IClassFixture<TestAppFixture>
         Assert.Equal(2, session.GetProperty("maxRemotes").GetInt32());
         Assert.Equal(1, session.GetProperty("connectedRemotes").GetInt32());
         Assert.True(session.GetProperty("canInvite").GetBoolean());
+        Assert.False(session.GetProperty("inviteActive").GetBoolean());
         Assert.Equal(JsonValueKind.Null, session.GetProperty("guest").ValueKind);
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.Client().GetAsync("/api/remotes/session")).StatusCode);
     }
@@ -59,8 +60,10 @@ public sealed class RemoteTests : IClassFixture<TestAppFixture>
         var invite = (await Json(await Post(paired.Remote, "/api/remotes/invite"))).GetProperty("data");
         Assert.InRange(invite.GetProperty("expiresInSeconds").GetInt64(), 1, 300);
         Assert.True((await Session(paired.Remote)).GetProperty("inviteExpiresAtMs").GetInt64() > 0);
+        Assert.True((await Session(paired.Remote)).GetProperty("inviteActive").GetBoolean());
         var revoked = await Json(await Post(paired.Remote, "/api/remotes/invite/revoke"));
         Assert.Equal(JsonValueKind.Null, revoked.GetProperty("data").GetProperty("session").GetProperty("inviteExpiresAtMs").ValueKind);
+        Assert.False(revoked.GetProperty("data").GetProperty("session").GetProperty("inviteActive").GetBoolean());
 
         var code = (await Json(await Post(paired.Remote, "/api/remotes/invite"))).GetProperty("data").GetProperty("inviteCode").GetString()!;
         var joined = await Join(code, label: "Kitchen phone");

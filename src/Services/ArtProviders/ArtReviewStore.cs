@@ -188,9 +188,9 @@ public sealed class ArtReviewStore : IDisposable
     {
         lock (_gate)
         {
-            // The stored copy wins while its image URL matches, so a stale caller copy cannot undo
-            // newer fields.
-            if (_records.TryGetValue(work.Id, out var current) && current.ImageUrl == work.ImageUrl) work = current;
+            // The stored copy wins, so a stale caller copy cannot undo newer fields. A fill for an
+            // image URL the stored record no longer names is dropped.
+            if (_records.TryGetValue(work.Id, out var current)) { if (current.ImageUrl != work.ImageUrl) return; work = current; }
             if (work.Rights == null) return;
             url ??= thumbnail ? work.ThumbnailUrl : work.ImageUrl;
             if (work.Rights.Images?.Any(asset => asset.Url == url && asset.ContentHash == hash &&
