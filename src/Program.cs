@@ -1721,9 +1721,10 @@ internal class Program
             if (IPAddress.IsLoopback(displaySeenIp) || IPAddress.IsLoopback(remoteIp)) return true;
             // IPv4 addresses share a /24 block or sit in the next one (192.168.0.x and 192.168.1.x);
             // IPv6 addresses share a /64.
-            var display = displaySeenIp.MapToIPv6().GetAddressBytes();
+            var mapped = displaySeenIp.MapToIPv6();
+            var v4 = mapped.IsIPv4MappedToIPv6;
+            var display = mapped.GetAddressBytes();
             var remote = remoteIp.MapToIPv6().GetAddressBytes();
-            var v4 = displaySeenIp.MapToIPv6().IsIPv4MappedToIPv6;
             return display.AsSpan(0, v4 ? 14 : 8).SequenceEqual(remote.AsSpan(0, v4 ? 14 : 8)) && (!v4 || Math.Abs(display[14] - remote[14]) <= 1);
         }
         return string.Equals(displaySeenIp.ToString(), remoteIp.ToString(), StringComparison.Ordinal);
