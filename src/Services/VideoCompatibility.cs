@@ -23,8 +23,8 @@ public static class VideoCompatibility
                 throw new InvalidDataException("The configured video conversion tool is unavailable on this server.");
             return configuredPath;
         }
-        var variable = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.None);
-        foreach (var directory in variable)
+        var pathDirectories = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.None);
+        foreach (var directory in pathDirectories)
         {
             if (string.IsNullOrWhiteSpace(directory)) continue;
             var candidate = Path.Combine(directory.Trim('"'), name + (OperatingSystem.IsWindows() ? ".exe" : ""));
@@ -102,32 +102,32 @@ public static class VideoCompatibility
                 var landscape = info.DisplayWidth >= info.DisplayHeight;
                 // Scales down only. 3840×2160 becomes 1920×1080, while 1280×720 is kept. Even
                 // dimensions suit yuv420p.
-                var convert = $"scale=w='min({(landscape ? 1920 : 1080)},iw)':h='min({(landscape ? 1080 : 1920)},ih)':force_original_aspect_ratio=decrease:force_divisible_by=2,setsar=1";
+                var videoFilter = $"scale=w='min({(landscape ? 1920 : 1080)},iw)':h='min({(landscape ? 1080 : 1920)},ih)':force_original_aspect_ratio=decrease:force_divisible_by=2,setsar=1";
                 // PQ or HLG sources are tone-mapped to BT.709 before scaling.
-                if (info.Hdr) convert =
-                    "zscale=t=linear:npl=100,format=gbrpf32le,zscale=p=bt709,tonemap=mobius:desat=0,zscale=t=bt709:m=bt709:r=tv," + convert;
-                var transformation = new List<string> { "-nostdin", "-hide_banner", "-loglevel", "error", "-filter_threads", "2" };
-                transformation.AddRange(Input(input, contentType));
+                if (info.Hdr) videoFilter =
+                    "zscale=t=linear:npl=100,format=gbrpf32le,zscale=p=bt709,tonemap=mobius:desat=0,zscale=t=bt709:m=bt709:r=tv," + videoFilter;
+                var conversionArguments = new List<string> { "-nostdin", "-hide_banner", "-loglevel", "error", "-filter_threads", "2" };
+                conversionArguments.AddRange(Input(input, contentType));
                 // The trailing ? lets clips without audio convert. Metadata, chapters, subtitles
                 // and data streams are dropped.
-                transformation.AddRange(["-map", "0:v:0", "-map", "0:a:0?", "-map_metadata", "-1", "-map_chapters", "-1", "-sn", "-dn",
-                    "-vf", convert, "-r", "30", "-c:v", "libx264", "-preset", "veryfast", "-crf", "22",
+                conversionArguments.AddRange(["-map", "0:v:0", "-map", "0:a:0?", "-map_metadata", "-1", "-map_chapters", "-1", "-sn", "-dn",
+                    "-vf", videoFilter, "-r", "30", "-c:v", "libx264", "-preset", "veryfast", "-crf", "22",
                     "-profile:v", "high", "-level:v", "4.1", "-pix_fmt", "yuv420p", "-threads", "2", "-maxrate", "8M", "-bufsize", "16M",
                     "-c:a", "aac", "-b:a", "160k", "-ac", "2", "-ar", "48000"]);
-                if (info.Hdr) transformation.AddRange(["-color_primaries", "bt709", "-color_trc", "bt709", "-colorspace", "bt709", "-color_range", "tv"]);
+                if (info.Hdr) conversionArguments.AddRange(["-color_primaries", "bt709", "-color_trc", "bt709", "-colorspace", "bt709", "-color_range", "tv"]);
                 // The limit is one byte over the 256 MiB accepted below, so output stopped by the
                 // limit fails the length check and is not kept as complete.
-                transformation.AddRange(["-movflags", "+faststart", "-fs", (256L * 1024 * 1024 + 1).ToString("0", CultureInfo.InvariantCulture), "-f", "mp4", converted]);
-                var conversion = await RunAsync(ffmpeg, transformation, active, linked.Token);
+                conversionArguments.AddRange(["-movflags", "+faststart", "-fs", (256L * 1024 * 1024 + 1).ToString("0", CultureInfo.InvariantCulture), "-f", "mp4", converted]);
+                var conversion = await RunAsync(ffmpeg, conversionArguments, active, linked.Token);
                 if (conversion.ExitCode != 0 || !File.Exists(converted) || new FileInfo(converted).Length is <= 0 or > 256L * 1024 * 1024)
                     throw new InvalidDataException("This video could not be converted within the 256 MB limit. Export a smaller MP4/H.264 clip.");
-                var converted_info = await ProbeAsync(ffmpeg, ffprobe, converted, "video/mp4", active, linked.Token);
+                var convertedInfo = await ProbeAsync(ffmpeg, ffprobe, converted, "video/mp4", active, linked.Token);
                 // Tolerance is the larger of 0.75 s and two frames: at 24 fps that is 0.75 s, at 1
                 // fps 2 s. A zero fps is treated as 1 to avoid dividing by zero.
-                if (converted_info.Codec != "h264" || converted_info.PixelFormat != "yuv420p" ||
-                    converted_info.AudioCodec is not (null or "aac") || Math.Abs(converted_info.Duration - info.Duration) > Math.Max(.75, 2.0 / Math.Max(1, info.Fps)))
+                if (convertedInfo.Codec != "h264" || convertedInfo.PixelFormat != "yuv420p" ||
+                    convertedInfo.AudioCodec is not (null or "aac") || Math.Abs(convertedInfo.Duration - info.Duration) > Math.Max(.75, 2.0 / Math.Max(1, info.Fps)))
                     throw new InvalidDataException("The converted video could not be verified. Keep a shorter MP4/H.264 copy.");
-                info = converted_info;
+                info = convertedInfo;
                 output = converted;
             }
             Check(active);
@@ -200,10 +200,10 @@ public static class VideoCompatibility
         }
         // Used when ffprobe is not found: ffmpeg copies zero seconds to a null output and its
         // stderr log is parsed for stream details.
-        var arguments2 = new List<string> { "-nostdin", "-hide_banner", "-loglevel", "info", "-probesize", "10000000", "-analyzeduration", "10000000" };
-        arguments2.AddRange(Input(path, contentType));
-        arguments2.AddRange(["-map", "0:v:0", "-map", "0:a:0?", "-t", "0", "-c", "copy", "-f", "null", "-"]);
-        var (code, _, text) = await RunAsync(ffmpeg, arguments2, active, limit.Token);
+        var fallbackArguments = new List<string> { "-nostdin", "-hide_banner", "-loglevel", "info", "-probesize", "10000000", "-analyzeduration", "10000000" };
+        fallbackArguments.AddRange(Input(path, contentType));
+        fallbackArguments.AddRange(["-map", "0:v:0", "-map", "0:a:0?", "-t", "0", "-c", "copy", "-f", "null", "-"]);
+        var (code, _, text) = await RunAsync(ffmpeg, fallbackArguments, active, limit.Token);
         if (code != 0) throw new InvalidDataException("The video could not be read. Export a new copy from Photos.");
         // Only text before "Stream mapping:" describes the input streams.
         var headers = text.Split("Stream mapping:")[0];
@@ -219,20 +219,20 @@ public static class VideoCompatibility
         var sideRotation = Match(headers, @"rotation of\s+(-?\d+(?:\.\d+)?)\s+degrees");
         // The log gives no reliable profile or level, so they are read from the avcC box of
         // MP4/MOV files.
-        var profile = codec == "h264" && contentType != "video/webm" ? AvcProfile(path) : ("", 0);
+        var profile = codec == "h264" && contentType != "video/webm" ? AvcProfile(path) : (Profile: "", Level: 0);
         var seconds = TimeSpan.TryParse(duration, CultureInfo.InvariantCulture, out var parsed) ? parsed.TotalSeconds : 0;
         return new VideoInfo(codec, pixelFormat, int.Parse(dimensions.Groups[1].Value, CultureInfo.InvariantCulture), int.Parse(dimensions.Groups[2].Value, CultureInfo.InvariantCulture),
             Math.Max(fps, tbr), seconds, audioLine is null ? null : Match(audioLine, @"Audio:\s*([^\s,(]+)"),
-            videoLine.Contains("smpte2084", StringComparison.Ordinal) || videoLine.Contains("arib-std-b67", StringComparison.Ordinal), Rate(sideRotation), profile.Item1, profile.Item2, seconds > 0 ? new FileInfo(path).Length * 8 / seconds : 0);
+            videoLine.Contains("smpte2084", StringComparison.Ordinal) || videoLine.Contains("arib-std-b67", StringComparison.Ordinal), Rate(sideRotation), profile.Profile, profile.Level, seconds > 0 ? new FileInfo(path).Length * 8 / seconds : 0);
     }
-    private static (string, int) AvcProfile(string path)
+    private static (string Profile, int Level) AvcProfile(string path)
     {
         using var stream = File.OpenRead(path);
         var visited = 0;
         try { return FirstAvcc(0, stream.Length, 0); }
         catch (IOException) { return ("", 0); }
 
-        (string, int) FirstAvcc(long start, long end, int depth)
+        (string Profile, int Level) FirstAvcc(long start, long end, int depth)
         {
             if (depth > 12) return ("", 0);
             var header = new byte[16];
@@ -243,7 +243,7 @@ public static class VideoCompatibility
                 stream.Position = at;
                 stream.ReadExactly(header.AsSpan(0, 8));
                 long size = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(0, 4));
-                var value = 8; var type = Encoding.ASCII.GetString(header, 4, 4);
+                var headerLength = 8; var type = Encoding.ASCII.GetString(header, 4, 4);
                 // A size of 1 means a 64-bit size follows the type, making the header 16 bytes. A
                 // size of 0 means the box runs to the end of its parent.
                 if (size == 1)
@@ -251,16 +251,16 @@ public static class VideoCompatibility
                     stream.ReadExactly(header.AsSpan(8, 8));
                     var wide = System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(header.AsSpan(8, 8));
                     if (wide > long.MaxValue) return ("", 0);
-                    size = (long)wide; value = 16;
+                    size = (long)wide; headerLength = 16;
                 }
                 if (size == 0) size = end - at;
                 // A box smaller than its own header or extending past its parent ends the search
                 // with no result.
-                if (size < value || size > end - at) return ("", 0);
-                var body = at + value;
+                if (size < headerLength || size > end - at) return ("", 0);
+                var body = at + headerLength;
                 // avcC byte 0 must be configuration version 1, byte 1 is the profile indication
                 // and byte 3 the level, e.g. 41 for level 4.1.
-                if (type == "avcC" && size - value >= 4)
+                if (type == "avcC" && size - headerLength >= 4)
                 {
                     stream.Position = body; stream.ReadExactly(header.AsSpan(0, 4));
                     if (header[0] != 1) return ("", 0);
@@ -276,7 +276,7 @@ public static class VideoCompatibility
                     var nested = FirstAvcc(body + skip, at + size, depth + 1);
                     // A level of 0 means nothing was found in this subtree, so the scan continues
                     // with the next sibling.
-                    if (nested.Item2 > 0) return nested;
+                    if (nested.Level > 0) return nested;
                 }
                 at += size;
             }
