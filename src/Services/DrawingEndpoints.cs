@@ -22,7 +22,7 @@ public static class DrawingEndpoints
             if (failure is not null) return failure;
             string canvasId = context.Request.Query["canvasId"].ToString();
             // A missing or unparseable after becomes -1.
-            long after = long.TryParse(context.Request.Query["after"], out long values) ? values : -1;
+            long after = long.TryParse(context.Request.Query["after"], out long parsedAfter) ? parsedAfter : -1;
             // A missing or unparseable waitMs means no wait. Otherwise it is clamped to 0–20000
             // ms, so 60000 becomes 20000 and -5 becomes 0.
             int waitMs = int.TryParse(context.Request.Query["waitMs"], out int wait) ? Math.Clamp(wait, 0, 20000) : 0;

@@ -169,11 +169,11 @@ public sealed class MediaFileStore {
             if (detected.StartsWith("video/", StringComparison.Ordinal)) {
                 var prepared = videoPrepared = await VideoCompatibility.PrepareAsync(path, detected, active, cancellation);
                 if (prepared is not null) {
-                    ImageItem? converted = prepared.PosterPath is { } posterPath ? new ImageItem(posterPath, "image/jpeg", "video-preview.jpg", new FileInfo(posterPath).Length) : null;
-                    var item = new ImageItem(prepared.Path, prepared.Converted ? "video/mp4" : detected, prepared.Converted ? Path.GetFileNameWithoutExtension(filename) + ".mp4" : filename, new FileInfo(prepared.Path).Length, PosterStreamId: converted is null ? null : Path.GetFileName(converted.Path), Width: prepared.Info.DisplayWidth, Height: prepared.Info.DisplayHeight, GeneratedPoster: converted is not null);
+                    ImageItem? poster = prepared.PosterPath is { } posterPath ? new ImageItem(posterPath, "image/jpeg", "video-preview.jpg", new FileInfo(posterPath).Length) : null;
+                    var item = new ImageItem(prepared.Path, prepared.Converted ? "video/mp4" : detected, prepared.Converted ? Path.GetFileNameWithoutExtension(filename) + ".mp4" : filename, new FileInfo(prepared.Path).Length, PosterStreamId: poster is null ? null : Path.GetFileName(poster.Path), Width: prepared.Info.DisplayWidth, Height: prepared.Info.DisplayHeight, GeneratedPoster: poster is not null);
                     // Conversion wrote a new file, so the original upload is no longer needed.
                     if (prepared.Converted) DeleteFile(path);
-                    return new(item, converted);
+                    return new(item, poster);
                 }
             }
             return new(new ImageItem(path, detected, filename, length), null);

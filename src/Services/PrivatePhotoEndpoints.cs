@@ -13,13 +13,13 @@ public static class PrivatePhotoEndpoints
     public static void MapPrivatePhotos(this WebApplication app, string accessMode)
     {
         if (!Enabled(app.Configuration)) return;
-        var p = app.MapGroup("/api/private-photos");
-        p.AddEndpointFilter(async (ctx, next) =>
+        var group = app.MapGroup("/api/private-photos");
+        group.AddEndpointFilter(async (ctx, next) =>
         {
             ctx.HttpContext.Response.Headers.CacheControl = "no-store";
             return await next(ctx);
         });
-        p.MapPost("/{channel}/open", (HttpContext ctx, string channel, DisplayRegistry registry) =>
+        group.MapPost("/{channel}/open", (HttpContext ctx, string channel, DisplayRegistry registry) =>
         {
             if (Display(ctx, registry, accessMode, out var display) is { } denied) return denied;
             // Only codes of exactly 22 characters from the URL-safe letters, digits, '_' and '-'
@@ -28,7 +28,7 @@ public static class PrivatePhotoEndpoints
             display!.PrivatePhotos.Open(channel);
             return Results.NoContent();
         });
-        p.MapGet("/{channel}/receive", async (HttpContext ctx, string channel, DisplayRegistry registry) =>
+        group.MapGet("/{channel}/receive", async (HttpContext ctx, string channel, DisplayRegistry registry) =>
         {
             if (Display(ctx, registry, accessMode, out var display) is { } denied) return denied;
             var relay = display!.PrivatePhotos;
@@ -55,7 +55,7 @@ public static class PrivatePhotoEndpoints
             catch (TimeoutException) { relay.Release(delivery); return Results.NoContent(); }
             catch (OperationCanceledException) { relay.Release(delivery); return Results.NoContent(); }
         });
-        p.MapPost("/{channel}/send", async (HttpContext ctx, string channel, DisplayRegistry registry) =>
+        group.MapPost("/{channel}/send", async (HttpContext ctx, string channel, DisplayRegistry registry) =>
         {
             if (Remote(ctx, registry, accessMode, out var display, out var token) is { } denied) return denied;
             var relay = display!.PrivatePhotos;
@@ -84,7 +84,7 @@ public static class PrivatePhotoEndpoints
             finally { relay.Release(delivery); }
         });
         // delivery and showing are not route values, so they bind from the query string.
-        p.MapPost("/{channel}/receipt", async (HttpContext ctx, string channel, Guid delivery, bool showing, DisplayRegistry registry) =>
+        group.MapPost("/{channel}/receipt", async (HttpContext ctx, string channel, Guid delivery, bool showing, DisplayRegistry registry) =>
         {
             if (Display(ctx, registry, accessMode, out var display) is { } denied) return denied;
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted);
@@ -99,17 +99,17 @@ public static class PrivatePhotoEndpoints
             catch (OperationCanceledException) { return Error(409, "The receipt expired."); }
             catch (IOException) { return Error(400, "The receipt was interrupted."); }
         });
-        p.MapGet("/{channel}/status", (HttpContext ctx, string channel, DisplayRegistry registry) =>
+        group.MapGet("/{channel}/status", (HttpContext ctx, string channel, DisplayRegistry registry) =>
             Display(ctx, registry, accessMode, out var display) is { } denied ? denied
                 : display!.PrivatePhotos.IsActive(channel, display.Pairing.TokenEquals) ? Results.NoContent()
                 : Error(409, "Private photo session ended."));
-        p.MapPost("/{channel}/close", (HttpContext ctx, string channel, DisplayRegistry registry) =>
+        group.MapPost("/{channel}/close", (HttpContext ctx, string channel, DisplayRegistry registry) =>
         {
             if (Display(ctx, registry, accessMode, out var display) is { } denied) return denied;
             display!.PrivatePhotos.Close(channel);
             return Results.NoContent();
         });
-        p.MapPost("/clear", (HttpContext ctx, DisplayRegistry registry) =>
+        group.MapPost("/clear", (HttpContext ctx, DisplayRegistry registry) =>
         {
             if (Remote(ctx, registry, accessMode, out var display, out var token) is { } denied) return denied;
             // The owner clears every session on this Display. Any other token clears only what it
