@@ -48,7 +48,7 @@ public static class ArtPreparationEndpoints
   app.MapGet("/api/display/art-preparation",(HttpContext ctx,DisplayRegistry registry)=>{
    ctx.Response.Headers.CacheControl="no-store";
    if(!DisplayDiscovery.TryAuthenticateDisplay(ctx,registry,out var display)||!display.Pairing.IsPaired())return Error(401,"Paired Display required");
-   var queue=display.ArtPreparation.Queue(display.State.Get().Pair.AccessRevision);return Results.Json(new{success=true,data=new{batchId=queue.Item1,items=queue.Item2}});
+   var queue=display.ArtPreparation.Queue(display.State.Get().Pair.AccessRevision);return Results.Json(new{success=true,data=new{batchId=queue.BatchId,items=queue.Items}});
   });
   app.MapPost("/api/display/art-preparation",async(HttpContext ctx,DisplayRegistry registry)=>{
    ctx.Response.Headers.CacheControl="no-store";

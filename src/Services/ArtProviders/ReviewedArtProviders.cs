@@ -171,7 +171,7 @@ public sealed class ArtProviderRegistry : IDisposable
             "art-providers");
         // An explicit root replaces the installed folder for every manifest.
         var defaultArtRoot = artRoot ?? installedArtRoot;
-        foreach (var source in new[] {
+        foreach ((string Id, string Name, string Priority, string PolicyUrl) source in new[] {
             ("nga", "National Gallery of Art", "P1", "https://www.nga.gov/artworks/free-images-and-open-access"),
             ("getty", "Getty Open Content", "P2", "https://www.getty.edu/projects/open-content-program/"),
             ("rijksmuseum", "Rijksmuseum", "P2", "https://data.rijksmuseum.nl/policy"),
@@ -189,30 +189,30 @@ public sealed class ArtProviderRegistry : IDisposable
         {
             // Manifests resolve against an explicit operator root or the
             // installed data folder.
-            var globallyReviewed = config.GetValue<bool>($"LANSAZA_ART_RULES_REVIEWED_{source.Item1.ToUpperInvariant()}");
-            var manifest = Path.Combine(defaultArtRoot, $"{source.Item1}.json");
+            var globallyReviewed = config.GetValue<bool>($"LANSAZA_ART_RULES_REVIEWED_{source.Id.ToUpperInvariant()}");
+            var manifest = Path.Combine(defaultArtRoot, $"{source.Id}.json");
             // The conservative manifest exists to preserve startup when an
             // operator enables a source without an explicit reviewed root or
             // policy confirmation; it does not suppress a configured manifest.
             var missingUnreviewedSource =
-                source.Item1 == "loc" &&
+                source.Id == "loc" &&
                 (artRoot is null || !globallyReviewed || !File.Exists(manifest));
             // loc falls back to the installed manifest unless the explicit root, the reviewed flag
             // and the file all exist.
             if (missingUnreviewedSource)
                 manifest = Path.Combine(installedArtRoot, "loc.json");
             // The fallback manifest is treated like P1: reviewed and on by default.
-            var p1 = source.Item3 == "P1" || missingUnreviewedSource;
+            var p1 = source.Priority == "P1" || missingUnreviewedSource;
             var reviewed = p1 || globallyReviewed;
             // Only P1 sources default to on when the flag is absent.
-            var on = config.GetValue($"LANSAZA_ART_PROVIDER_{source.Item1.ToUpperInvariant()}", p1);
+            var on = config.GetValue($"LANSAZA_ART_PROVIDER_{source.Id.ToUpperInvariant()}", p1);
             IReadOnlyList<ArtWork> works = Array.Empty<ArtWork>();
             // A manifest that cannot be read leaves the source off instead of failing startup.
             if (reviewed && on)
             {
                 try
                 {
-                    works = ReviewedArtProvider.Load(manifest, source.Item1, AllowAttribution);
+                    works = ReviewedArtProvider.Load(manifest, source.Id, AllowAttribution);
                 }
                 catch (Exception error) when (error is IOException or JsonException or InvalidDataException)
                 {
@@ -222,13 +222,13 @@ public sealed class ArtProviderRegistry : IDisposable
             // An empty or fully filtered manifest also leaves the source off.
             var ready = reviewed && on && works.Count > 0;
             // The manifest path is passed on so later edits are picked up without a restart.
-            if (ready) _providers.Add(source.Item1, new ReviewedArtProvider(source.Item1, source.Item2, works, manifest, AllowAttribution));
-            status.Add(new ArtProviderStatus(source.Item1, source.Item2, source.Item3, "reviewed-import", ready,
-                ready ? "Reviewed item-level rights and approved delivery hosts only." : "Requires reviewed source policy, approved item manifest and provider flag. No retired or unverified API is called.", source.Item4));
+            if (ready) _providers.Add(source.Id, new ReviewedArtProvider(source.Id, source.Name, works, manifest, AllowAttribution));
+            status.Add(new ArtProviderStatus(source.Id, source.Name, source.Priority, "reviewed-import", ready,
+                ready ? "Reviewed item-level rights and approved delivery hosts only." : "Requires reviewed source policy, approved item manifest and provider flag. No retired or unverified API is called.", source.PolicyUrl));
         }
         // These appear only in Status; they are never added to _providers, so Find returns null
         // for them.
-        foreach (var source in new[] {
+        foreach ((string Id, string Name) source in new[] {
             ("nypl", "New York Public Library"),
             ("dpla", "Digital Public Library of America"),
             ("finna", "Finna"),
@@ -237,7 +237,7 @@ public sealed class ArtProviderRegistry : IDisposable
         {
             // Keep them discoverable but off until a reviewer confirms their
             // item rights and delivery metadata.
-            status.Add(new ArtProviderStatus(source.Item1, source.Item2, "P3", "unvalidated",
+            status.Add(new ArtProviderStatus(source.Id, source.Name, "P3", "unvalidated",
                 false, "Off until rights and supported image delivery are explicitly validated. Metadata permission is not image permission.", ""));
         }
         status.Add(new ArtProviderStatus("dali", "Gala-Salvador Dali Foundation", "BLOCKED", "license-required",
