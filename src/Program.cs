@@ -224,15 +224,15 @@ internal class Program
             {
                 Ok = true,
                 Items = entries
-                    .Where(entry => d.Images.TryGet(entry.Item2, out _))
+                    .Where(entry => d.Images.TryGet(entry.StreamId, out _))
                     .Select(x => new GalleryItemDto
                     {
-                        Id = x.Item1,
-                        Filename = x.Item3,
-                        CreatedAtMs = x.Item4,
-                        TakenAtMs = x.Item5,
-                        StreamId = x.Item2,
-                        ThumbUrl = $"{baseUrl}/api/gallery/thumb/{x.Item1}?token={Uri.EscapeDataString(token)}"
+                        Id = x.Id,
+                        Filename = x.Filename,
+                        CreatedAtMs = x.CreatedAtMs,
+                        TakenAtMs = x.TakenAtMs,
+                        StreamId = x.StreamId,
+                        ThumbUrl = $"{baseUrl}/api/gallery/thumb/{x.Id}?token={Uri.EscapeDataString(token)}"
                     })
                     .ToList()
             };
@@ -259,7 +259,7 @@ internal class Program
                     selectionExpired = true;
                     return st;
                 }
-                if (!d.Images.TryGet(item.Item1, out var media))
+                if (!d.Images.TryGet(item.StreamId, out var media))
                 {
                     mediaMissing = true;
                     return st;
@@ -267,7 +267,7 @@ internal class Program
                 st.LastCommand = new LastCommand { Type = "gallery.select", AtMs = NowMs() };
                 st.LastUpdatedAt = NowMs();
                 st.Mode = "media";
-                st.Current = new DisplayCurrent(item.Item1, media.Filename, media.Version, media.ContentType);
+                st.Current = new DisplayCurrent(item.StreamId, media.Filename, media.Version, media.ContentType);
                 st.Gallery = null;
                 st.Art = null;
                 st.UpdatedAtMs = NowMs();
@@ -286,8 +286,7 @@ internal class Program
             if (denied is not null) return denied;
             if (!gallery.TryGet(display.DisplayId, galleryId, out var entry)) return Results.NotFound();
             var baseUrl = $"{ctx.Request.Scheme}://{ctx.Request.Host}";
-            var url = $"{baseUrl}/api/stream/image/{entry.Item1}?token={Uri.EscapeDataString(token)}";
-            return Results.Redirect(url);
+            return Results.Redirect($"{baseUrl}/api/stream/image/{entry.StreamId}?token={Uri.EscapeDataString(token)}");
         });
 
         app.MapPost("/api/pair", (HttpContext ctx, DisplayRegistry reg) => PairByCode(ctx, reg, accessMode));
@@ -1292,7 +1291,7 @@ internal class Program
                 var query = ctx.Request.Query;
                 int.TryParse(query["page"], out var page);
                 int.TryParse(query["pageSize"], out var pageSize);
-                var result = await art.SearchAsync(
+                return Data(await art.SearchAsync(
                     query["q"],
                     query["source"],
                     Math.Max(1, page),
@@ -1301,8 +1300,7 @@ internal class Program
                     pageSize > 0 ? pageSize : 24,
                     new ArtScreenFilter(query["screen"].FirstOrDefault() ?? "all", query["quality"].FirstOrDefault() ?? "any"),
                     query["category"].FirstOrDefault() ?? "all",
-                    query["creator"].FirstOrDefault());
-                return Data(result);
+                    query["creator"].FirstOrDefault()));
             }
             catch (ArgumentException ex)
             {
@@ -1637,9 +1635,9 @@ internal class Program
         if (code.Length != 6) return Error(400, "Invalid code (must be 6 digits)");
         var remoteIp = GetClientIp(ctx);
         if (remoteIp is null) return Error(403, "Cannot determine client IP");
-        foreach (var ip in KnownDisplayIds(reg))
+        foreach (var displayId in KnownDisplayIds(reg))
         {
-            var d = reg.GetOrCreate(ip);
+            var d = reg.GetOrCreate(displayId);
             if (selectedId is not null && d.Presence.Id != selectedId) continue;
             if (planScreenId is not null && d.DisplayId != planScreenId) continue;
             var state = d.State.Get();
