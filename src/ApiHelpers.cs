@@ -106,8 +106,8 @@ internal static class ApiHelpers
             var stored = s.Pair?.Code?.Trim() ?? "";
             // The stored code is normalised the same way, so formatting differences never block a
             // match.
-            var stored6 = new string(stored.Where(char.IsDigit).ToArray());
-            if (string.IsNullOrWhiteSpace(stored6) || stored6 != code) continue;
+            var storedCode = new string(stored.Where(char.IsDigit).ToArray());
+            if (string.IsNullOrWhiteSpace(storedCode) || storedCode != code) continue;
 
             // Only the exact lowercase "open" skips the network check.
             if (accessMode != "open")
@@ -128,17 +128,17 @@ internal static class ApiHelpers
             {
                 // The client IP is recorded only after the claim succeeds.
                 d.SetPairedClientIp(ip.ToString());
-                d.State.Update(s0 =>
+                d.State.Update(st =>
                 {
-                    s0.LastCommand = new LastCommand { Type = "pair.set", AtMs = NowMs() };
+                    st.LastCommand = new LastCommand { Type = "pair.set", AtMs = NowMs() };
                     // IMPORTANT:
                     // pair.set triggers DisplayPage to reset to server's mode (usually "drm").
                     // If we don't touch timestamps, WatchLoop's few-ticks-later output_diag
                     // check would consider itself "fresh" and undo the Remote's UI click.
-                    s0.Mode = "idle";
-                    s0.UpdatedAtMs = NowMs();
-                    s0.LastUpdatedAt = s0.UpdatedAtMs;
-                    return s0;
+                    st.Mode = "idle";
+                    st.UpdatedAtMs = NowMs();
+                    st.LastUpdatedAt = st.UpdatedAtMs;
+                    return st;
                 });
                 // Unlike JsonOk, the token and displayId sit at the top level, not under "data".
                 return Results.Json(new { ok = true, token = tok, displayId = d.DisplayId });

@@ -347,8 +347,8 @@ public static class Endpoints
                             if (payload.TryGetProperty("index", out var idxEl) && idxEl.ValueKind == JsonValueKind.Number)
                                 openIdx = idxEl.GetInt32();
 
-                            if (payload.TryGetProperty("activeIndex", out var aiEl2) && aiEl2.ValueKind == JsonValueKind.Number)
-                                openIdx = aiEl2.GetInt32();
+                            if (payload.TryGetProperty("activeIndex", out var activeIdxEl) && activeIdxEl.ValueKind == JsonValueKind.Number)
+                                openIdx = activeIdxEl.GetInt32();
                         }
 
                         int nextIdx;

@@ -50,8 +50,7 @@ public static class DisplayDiscovery
         ) return false;
         var candidate = registry.GetOrCreate(displayId);
         // A missing secret is compared as an empty string rather than skipped.
-        var valid = candidate.SecretEquals(displaySecret ?? "");
-        if (!valid) return false;
+        if (!candidate.SecretEquals(displaySecret ?? "")) return false;
 
         display = candidate;
         return true;

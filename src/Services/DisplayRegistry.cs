@@ -173,11 +173,11 @@ public sealed class DisplayRegistry
         public DisplayPresence Presence { get; } = new(null);
 
         /// <summary>Creates one context around its durable state, pairing slice, and isolated media directory.</summary>
-        public DisplayContext(string displayId, DisplayRegistry reg, DisplayStateStore state, PairingService pairing, MediaFileStore images)
+        public DisplayContext(string displayId, DisplayRegistry reg, DisplayStateStore stateStore, PairingService pairing, MediaFileStore images)
         {
             _displayId = displayId;
             _registry = reg;
-            _stateStore = state;
+            _stateStore = stateStore;
             _pairing = pairing;
             // Both facades share this context's store and pairing slice. Pairing also gets the
             // registry so every pairing change keeps the token index in step.
