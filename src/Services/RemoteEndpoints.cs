@@ -127,9 +127,9 @@ public static class RemoteEndpoints
             ctx.Response.Headers.CacheControl = "no-store";
             var auth = Authorized(ctx, registry, accessMode, out var display, out var token); if (auth is not null) return auth;
             if (!display.Pairing.IsOwner(token)) return Error(403, "Only the principal Remote can invite a friend");
-            if (!display.Pairing.TryCreateInvite(token, out var invite, out var ttl))
+            if (!display.Pairing.TryCreateInvite(token, out var invite, out var expiresAtMs))
                 return Error(409, "Two Remotes are included free per screen. A third requires paid Remote access, which is not available yet. Remove the current guest to invite a replacement.");
-            Changed(display, "remote.invite"); return Ok(new { inviteCode = invite, expiresInSeconds = (ttl - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000 });
+            Changed(display, "remote.invite"); return Ok(new { inviteCode = invite, expiresInSeconds = (expiresAtMs - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000 });
         });
         app.MapPost("/api/remotes/join", async (HttpContext ctx, DisplayRegistry registry) =>
         {

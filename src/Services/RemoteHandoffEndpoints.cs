@@ -120,7 +120,7 @@ public sealed class ScreenPlanBilling
 					["metadata[lansaza_account_id]"] = account.Id,
 				}, "lansaza-customer-" + account.Id, cancellation);
 				var id = String(customer, "id");
-				if (!CustomerId(id)) throw new InvalidOperationException("Stripe did not return a customer.");
+				if (!IsCustomerId(id)) throw new InvalidOperationException("Stripe did not return a customer.");
 				account = plans.Update(account.Id, current => current with { Customer = id });
 			}
 			// True means a subscription for this account is not canceled or incomplete_expired. A
@@ -160,7 +160,7 @@ public sealed class ScreenPlanBilling
 
 	internal async Task<string> Portal(ScreenPlanStore.Account account, CancellationToken cancellation)
 	{
-		if (!CustomerId(account.Customer))
+		if (!IsCustomerId(account.Customer))
 			throw new ScreenPlanException(409, "Start a subscription before opening billing management.");
 		var result = await Stripe("billing_portal/sessions", new()
 		{
@@ -282,7 +282,7 @@ public sealed class ScreenPlanBilling
 		// list, so events arriving out of order still end in the same result.
 		var data = notification.GetProperty("data").GetProperty("object");
 		var customer = String(data, "customer");
-		if (!CustomerId(customer)) return;
+		if (!IsCustomerId(customer)) return;
 		var account = plans.GetByCustomer(customer!);
 		if (account is not null) await Refresh(account.Id, cancellation);
 	}
@@ -325,7 +325,7 @@ public sealed class ScreenPlanBilling
 	string ReturnUrl(string state) =>
 		Microsoft.AspNetCore.WebUtilities.QueryHelpers.AddQueryString(_return, "plan", state);
 
-	static bool CustomerId(string? value) => value is not null && Regex.IsMatch(value, "^cus_[A-Za-z0-9]+$");
+	static bool IsCustomerId(string? value) => value is not null && Regex.IsMatch(value, "^cus_[A-Za-z0-9]+$");
 
 	static string? String(JsonElement element, string name) =>
 		element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String

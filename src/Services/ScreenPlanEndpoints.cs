@@ -116,7 +116,7 @@ public static class ScreenPlanEndpoints
             if (plans.Create(display.DisplayId, display.Presence.Name,
                     () => display.Pairing.IsOwner(token)) is not {} created)
                 return Error(409, "This Display already belongs to a plan. Use the plan's recovery key.");
-            return Ok(new { created.Item2, account = Describe(created.Item1) });
+            return Ok(new { created.Item2, account = Describe(created.Account) });
         });
 
         group.MapGet("/account", (HttpContext ctx) =>
