@@ -26,9 +26,9 @@ public static class LiveAudioEndpoints
             // source stays null and the caller gets 401.
             display.State.Update(state =>
             {
-                var member = display.Pairing.Member(auth.Secret!);
+                var member = display.Pairing.Member(auth.Token!);
                 if (member is null) return state;
-                source = display.LiveAudio.Start(auth.Secret!, member.Id);
+                source = display.LiveAudio.Start(auth.Token!, member.Id);
                 display.MusicFiles.ClearAll();
                 var now = Now();
                 // Replaces the whole music state: the previous track is dropped, volume is carried
@@ -57,7 +57,7 @@ public static class LiveAudioEndpoints
             var display = auth.Display!;
             var source = display.LiveAudio.Find(id);
             if (source is null) return Error(409, "Phone audio was stopped or replaced.");
-            if (!source.IsOwnedBy(auth.Secret!)) return Error(403, "Only the Remote that started phone audio can upload it.");
+            if (!source.IsOwnedBy(auth.Token!)) return Error(403, "Only the Remote that started phone audio can upload it.");
             // Only the media type before ';' is compared, so parameters such as a charset are
             // ignored.
             if (!string.Equals(context.Request.ContentType?.Split(';')[0].Trim(), "application/octet-stream", StringComparison.OrdinalIgnoreCase))
@@ -74,7 +74,7 @@ public static class LiveAudioEndpoints
             // Re-checks pairing and IP every second; on failure it ends the source, which cancels
             // Stopped and therefore the read below.
             var monitor = WatchAuthorizationAsync(
-                () => StillRemote(display, auth.Secret!, context, mode),
+                () => StillRemote(display, auth.Token!, context, mode),
                 () => EndSource(display, source),
                 cancellation.Token);
             var pending = 0;
@@ -105,7 +105,7 @@ public static class LiveAudioEndpoints
             {
                 // Cancellation is ambiguous, so authorization is checked again to tell a stop from
                 // an expired pairing.
-                return StillRemote(display, auth.Secret!, context, mode) ? Error(409, "Phone audio stopped.") : Error(401, "Pairing expired.");
+                return StillRemote(display, auth.Token!, context, mode) ? Error(409, "Phone audio stopped.") : Error(401, "Pairing expired.");
             }
             catch (BadHttpRequestException exception)
             {
@@ -201,7 +201,7 @@ public static class LiveAudioEndpoints
             display.State.Update(state =>
             {
                 // Pairing is checked inside the update so an expired token cannot clear the state.
-                if (!display.Pairing.TokenEquals(auth.Secret!)) { expired = true; return state; }
+                if (!display.Pairing.TokenEquals(auth.Token!)) { expired = true; return state; }
                 // A different or missing live id leaves found false and returns 409.
                 if (state.Music.Live?.Id != id) return state;
                 found = true;
@@ -293,7 +293,7 @@ public static class LiveAudioEndpoints
     private static bool StillRemote(DisplayRegistry.DisplayContext display, string token, HttpContext context, string mode) =>
         display.Pairing.TokenEquals(token) && RemoteAuthorization.EnforceTokenIp(mode, display, RemoteAuthorization.GetClientIpKey(context), token) is null;
 
-    private static (DisplayRegistry.DisplayContext? Display, string? Secret, IResult? Response) Remote(HttpContext context, DisplayRegistry registry, string mode)
+    private static (DisplayRegistry.DisplayContext? Display, string? Token, IResult? Response) Remote(HttpContext context, DisplayRegistry registry, string mode)
     {
         var token = context.Request.Headers["X-LansaZa-Token"].FirstOrDefault()?.Trim();
         // An empty or unknown token gets 401 before any IP check.

@@ -49,12 +49,12 @@ public sealed partial class MusicFileStore
         }
     }
 
-    public async Task<StagedMusic> StageAsync(Stream source, string filename, CancellationToken cancellation, UploadTicket? request = null)
+    public async Task<StagedMusic> StageAsync(Stream source, string filename, CancellationToken cancellation, UploadTicket? callerTicket = null)
     {
         // A ticket created here is released when staging returns. A caller-supplied ticket stays
         // the caller's to dispose.
-        using var ownRequest = request is null ? BeginUpload() : null;
-        var ticket = request ?? ownRequest!;
+        using var ownTicket = callerTicket is null ? BeginUpload() : null;
+        var ticket = callerTicket ?? ownTicket!;
         Directory.CreateDirectory(_directory);
         var path = Path.Combine(_directory, $"music_{Guid.NewGuid():N}");
         try

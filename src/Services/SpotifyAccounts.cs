@@ -508,11 +508,10 @@ public sealed class SpotifyAccounts
             using var response = await _clients.CreateClient(HttpClientName).SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation);
             if (!response.IsSuccessStatusCode)
             {
-                var status = response.StatusCode;
                 // A 400 or 401 from the token endpoint becomes 401. TokenAsync then clears the
                 // session, so the user must reconnect. Other statuses become 502 and leave the
                 // session intact for a retry.
-                throw new SpotifyException(status is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized ? StatusCodes.Status401Unauthorized : StatusCodes.Status502BadGateway,
+                throw new SpotifyException(response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized ? StatusCodes.Status401Unauthorized : StatusCodes.Status502BadGateway,
                     "Spotify authorization failed. Connect again from the principal Remote.");
             }
             await using var input = await response.Content.ReadAsStreamAsync(cancellation);
@@ -536,7 +535,7 @@ public sealed class SpotifyAccounts
             }
             using var json = JsonDocument.Parse(buffer.AsMemory(0, length));
             var root = json.RootElement;
-            if (!String(root, "access_token", out var access) || !String(root, "token_type", out var type) ||
+            if (!TryGetString(root, "access_token", out var access) || !TryGetString(root, "token_type", out var type) ||
                 !string.Equals(type, "Bearer", StringComparison.OrdinalIgnoreCase) ||
                 !root.TryGetProperty("expires_in", out var expires) || expires.ValueKind != JsonValueKind.Number || !expires.TryGetInt32(out var seconds) ||
                 seconds is < 1 or > 86400)
@@ -546,7 +545,7 @@ public sealed class SpotifyAccounts
             string? refresh = null;
             // An absent refresh_token is allowed. One that is present but not a valid string
             // rejects the whole response.
-            if (root.TryGetProperty("refresh_token", out _) && !String(root, "refresh_token", out refresh))
+            if (root.TryGetProperty("refresh_token", out _) && !TryGetString(root, "refresh_token", out refresh))
             {
                 throw new SpotifyException(StatusCodes.Status502BadGateway, "Spotify returned an invalid authorization response.");
             }
@@ -568,7 +567,7 @@ public sealed class SpotifyAccounts
         }
     }
 
-    private static bool String(JsonElement root, string name, out string? value)
+    private static bool TryGetString(JsonElement root, string name, out string? value)
     {
         value = null;
         // A value counts only if it is a JSON string of 1 to 8192 characters with no control
