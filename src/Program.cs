@@ -874,7 +874,7 @@ internal class Program
                         }
                         var file = form.Files.GetFile("file") ?? form.Files.FirstOrDefault();
                         if (file is null) return Error(400, "No media file provided");
-                        if (file.Length > 256L * 1024 * 1024) return Error(413, "Media exceeds 256 MB");
+                        if (file.Length > MediaFileStore.MaxFileBytes) return Error(413, "Media exceeds 256 MB");
                         var thumbnail = form.Files.GetFile("thumbnail");
                         if (thumbnail?.Length > 2L * 1024 * 1024) return Error(413, "Photo preview exceeds 2 MB");
                         filename = file.FileName;
@@ -1131,7 +1131,7 @@ internal class Program
                     var form = await ctx.Request.ReadFormAsync(ctx.RequestAborted);
                     var file = form.Files.GetFile("file");
                     if (file is null) return Error(400, "Media file required");
-                    if (file.Length > 256L * 1024 * 1024) return Error(413, "Media exceeds 256 MB");
+                    if (file.Length > MediaFileStore.MaxFileBytes) return Error(413, "Media exceeds 256 MB");
                     var thumbnail = form.Files.GetFile("thumbnail");
                     if (thumbnail is not null && thumbnail.Length > 2L * 1024 * 1024) return Error(413, "Photo preview exceeds 2 MB");
                     if (thumbnail is not null)

@@ -8,7 +8,7 @@ public sealed class PairDto
     public long? PairedAtMs { get; set; }
     public string PairedToLabel { get; set; }
     public string Tier { get; set; } = "free";
-    public int MaxRemotes { get; set; } = 2;
+    public int MaxRemotes { get; set; } = LansaZa.Api.Services.PairingService.FreeRemotes;
     public int ConnectedRemotes { get; set; }
     public long AccessRevision { get; set; }
 

@@ -77,8 +77,7 @@ public static class MediaReplacementEndpoints
                     // Duplicate "file" parts are rejected rather than taking the first one.
                     if (file is null || form.Files.Count(f => f.Name == "file") != 1)
                         return Error(400, "Choose exactly one replacement photo");
-                    // 268,435,456 bytes is 256 × 1024 × 1024.
-                    if (file.Length > 268_435_456L)
+                    if (file.Length > MediaFileStore.MaxFileBytes)
                         return Error(413, "Photo exceeds 256 MB");
                     // A missing or non-numeric version is also treated as a conflict. ReplaceAsync
                     // receives the same version, so the check repeats when the replacement is

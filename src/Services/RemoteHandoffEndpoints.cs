@@ -211,7 +211,7 @@ public sealed class ScreenPlanBilling
 					// lines, the largest quantity with a future period end wins. A larger quantity
 					// resets the date, and an equal one keeps the later date. For example, (2,
 					// 100), (3, 50), (3, 80) gives paid 3 and until 80.
-					var quantity = Math.Clamp(line.GetProperty("quantity").GetInt32(), 0, 9);
+					var quantity = Math.Clamp(line.GetProperty("quantity").GetInt32(), 0, ScreenPlanStore.MaxPaidScreens);
 					var periodEnd = line.GetProperty("current_period_end").GetInt64();
 					if (periodEnd <= now || quantity < paid) continue;
 					if (quantity > paid) until = periodEnd;
@@ -295,7 +295,7 @@ public sealed class ScreenPlanBilling
 		var recurring = result.GetProperty("recurring");
 		if (!result.GetProperty("active").GetBoolean()
 			|| String(result, "currency") != "usd"
-			|| result.GetProperty("unit_amount").GetInt32() != 199
+			|| result.GetProperty("unit_amount").GetInt32() != ScreenPlanStore.ExtraScreenPrice
 			|| String(recurring, "interval") != "month"
 			|| recurring.GetProperty("interval_count").GetInt32() != 1
 			|| String(recurring, "usage_type") != "licensed")

@@ -92,10 +92,10 @@ public static class ScreenPlanEndpoints
             {
                 billing.Configured,
                 preview = plans.Preview && IsLoopback(ctx),
-                freeScreens = 1,
+                freeScreens = ScreenPlanStore.FreeScreens,
                 maximumScreens = 2,
                 includesFirstExtraScreen = false,
-                extraScreenMonthlyAmountCents = 199,
+                extraScreenMonthlyAmountCents = ScreenPlanStore.ExtraScreenPrice,
                 freeScreenMonths = 9,
                 currency = "USD"
             }));
@@ -160,7 +160,7 @@ public static class ScreenPlanEndpoints
             var request = await ctx.Request.ReadFromJsonAsync<Quantity>(ctx.RequestAborted);
             // Checkout accepts 1 to 9 extra screens. Preview below also accepts 0, which clears
             // the paid slots.
-            if (request is not { ExtraScreens: >= 1 and <= 9 })
+            if (request is not { ExtraScreens: >= 1 and <= ScreenPlanStore.MaxPaidScreens })
                 return Error(400, "Choose a supported number of extra screens.");
             var url = await billing.Checkout(account.Id, request.ExtraScreens, ctx.RequestAborted);
             return Ok(new { url });
@@ -203,7 +203,7 @@ public static class ScreenPlanEndpoints
                 if (!IsLoopback(ctx)) return Error(404, "Unavailable.");
                 if (Account(ctx, plans) is not { } account) return Error(401, "Enter your screen plan recovery key.");
                 var request = await ctx.Request.ReadFromJsonAsync<Quantity>(ctx.RequestAborted);
-                if (request is not { ExtraScreens: >= 0 and <= 9 })
+                if (request is not { ExtraScreens: >= 0 and <= ScreenPlanStore.MaxPaidScreens })
                     return Error(400, "Invalid test screen count.");
                 // Zero extra screens leaves no expiry. Otherwise the paid time ends one day from
                 // now, in Unix seconds.

@@ -117,9 +117,9 @@ public static class VideoCompatibility
                 if (info.Hdr) conversionArguments.AddRange(["-color_primaries", "bt709", "-color_trc", "bt709", "-colorspace", "bt709", "-color_range", "tv"]);
                 // The limit is one byte over the 256 MiB accepted below, so output stopped by the
                 // limit fails the length check and is not kept as complete.
-                conversionArguments.AddRange(["-movflags", "+faststart", "-fs", (256L * 1024 * 1024 + 1).ToString("0", CultureInfo.InvariantCulture), "-f", "mp4", converted]);
+                conversionArguments.AddRange(["-movflags", "+faststart", "-fs", (MediaFileStore.MaxFileBytes + 1).ToString("0", CultureInfo.InvariantCulture), "-f", "mp4", converted]);
                 var conversion = await RunAsync(ffmpeg, conversionArguments, active, linked.Token);
-                if (conversion.ExitCode != 0 || !File.Exists(converted) || new FileInfo(converted).Length is <= 0 or > 256L * 1024 * 1024)
+                if (conversion.ExitCode != 0 || !File.Exists(converted) || new FileInfo(converted).Length is <= 0 or > MediaFileStore.MaxFileBytes)
                     throw new InvalidDataException("This video could not be converted within the 256 MB limit. Export a smaller MP4/H.264 clip.");
                 var convertedInfo = await ProbeAsync(ffmpeg, ffprobe, converted, "video/mp4", active, linked.Token);
                 // Tolerance is the larger of 0.75 s and two frames: at 24 fps that is 0.75 s, at 1
